@@ -1,0 +1,55 @@
+using System.IO;
+
+namespace Dormerio.Dialogs
+{
+	//Should really do this with wpf, hah!
+	public class FileSelectBox : System.Windows.Forms.Form
+	{
+		/// <summary>
+		/// Static, so it is shared by all instances. Run reads it after the form closes.
+		/// </summary>
+		static FileInfo selection;
+
+		public FileSelectBox(FileInfo[] fis)
+		{
+			{
+				Size = new System.Drawing.Size(250, 230);
+
+				System.Windows.Forms.ListBox listbox = new System.Windows.Forms.ListBox();
+				foreach (FileInfo fi in fis)
+				{
+					listbox.Items.Add(fi);
+				} listbox.Size = new System.Drawing.Size(200, 100); listbox.Location = new System.Drawing.Point(10, 30);
+				Controls.Add(listbox);
+				// Clicking OK with no row selected stores null, which Run treats like Cancel.
+				System.Windows.Forms.Button c1 = new System.Windows.Forms.Button(); c1.Text = "OK"; c1.Location = new System.Drawing.Point(10, 140); c1.Click += delegate { selection = listbox.SelectedItem as FileInfo; Close(); };
+				Controls.Add(c1);
+				System.Windows.Forms.Button c0 = new System.Windows.Forms.Button(); c0.Text = "Cancel"; c0.Location = new System.Drawing.Point(100, 140); c0.Click += delegate { selection = null; Close(); };
+				Controls.Add(c0);
+			}
+		}
+
+		public static FileInfo Run(string path)
+		{
+			Models.EngineModel eng = ServiceProvider.EngineModel;
+			DirectoryInfo di = new DirectoryInfo(path);
+			// Returns null when the folder does not exist, the UI is not shown, or the folder has
+			// no files.
+			if (di.Exists && eng.ShowUi)
+			{
+				FileInfo[] fis = di.GetFiles();
+				FileInfo fi = null;
+				if (fis.Length > 0)
+				{
+					// Blocks the calling thread in a Windows Forms message loop until the form
+					// closes.
+					System.Windows.Forms.Application.Run(new FileSelectBox(fis));
+					if (selection != null)
+					{
+						fi = selection;
+					}
+				} return fi;
+			} return null;
+		}
+	}
+}
