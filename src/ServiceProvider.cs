@@ -5,7 +5,7 @@ namespace Dormerio
     using Dormerio.Contracts;
     using Dormerio.Models;
     using Dormerio.Services;
-    using Dormerio.Services.LoggingService;
+    using static Dormerio.Services.LoggingService;
     using Dormerio.ViewModels;
 
     /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Dormerio.Contracts;
 using BootstrapperApplication = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.BootstrapperApplication;
@@ -67,7 +68,7 @@ namespace Dormerio.Services
 		/// with the default marker gives "E#S#" before the message. Levels other than the four
 		/// named ones get "_".
 		/// </summary>
-		public void Log(LogLevel level, string message, string marker = "#S#")
+		public void Log(LogLevel level, string message, string marker = "#S#", [CallerMemberName] string methodName = null)
 		{
 			string symbol = (level == LogLevel.Standard ? ("S" + marker) : (level == LogLevel.Debug ? ("D" + marker) :
 				(level == LogLevel.Error ? ("E" + marker) : (level == LogLevel.Verbose ? ("V" + marker) : "_" + marker))));
@@ -317,7 +318,7 @@ namespace Dormerio.Services
 		/// </summary>
 		public class ConsoleLogging : ILoggingService
 		{
-			public void Log(LogLevel level, string message, string marker = "#L#")
+			public void Log(LogLevel level, string message, string marker = "#L#", [CallerMemberName] string methodName = null)
 			{
 				// Empty messages are skipped. A null message throws.
 				if (message.Length > 0)
