@@ -22,7 +22,7 @@ namespace Dormerio
 	/// tweak configuration file into a simple key-value dict, with type valid feedback.
 	/// Currently does not feature parsing from arbitrary data containers, e.g. MSI tables.
 	/// </summary>
-	public struct BuildConfiguration : IRegAndVersion
+	public partial struct BuildConfiguration : IRegAndVersion
 	{
 		/// <summary>
 		/// Null until GetContentFromFile runs. ReadTable and CheckValid read it without a null

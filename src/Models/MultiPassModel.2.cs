@@ -19,7 +19,7 @@ namespace Dormerio.Models
     /// <summary>
     ///     Extension of the models.
     /// </summary>
-    public class MultiPassModel
+    public partial class MultiPassModel
     {
         #region Constructors and Destructors
 
@@ -40,15 +40,7 @@ namespace Dormerio.Models
 
         #region Fields
 
-        private static readonly string InstdormeRio = "ReinstdormeRio";
-
-        private static readonly string DetectionPlan = "DetectionPlan";
-
         #region NonStatics
-
-        private string uninstdormeRio;
-
-        private bool planApplyOnRequired;
 
         private bool planApplyOnPrepared;
 
@@ -262,24 +254,6 @@ namespace Dormerio.Models
             return null;
         }
 
-        public List<Tuple<UsageType, int>> GetInstallationOptionFromEngine()
-        {
-            var p = ServiceProvider.EngineModel.Engine.StringVariables[MultiPassModel.DetectionPlan];
-            // The stored text is a flat list of pairs, usage then count, such as "1,4,2,0" for
-            // (1,4) and (2,0). An odd number of fields or a non-number throws. An empty variable
-            // yields one empty field, and int.Parse throws on it.
-            var f = p.Split(',');
-            var l = new List<Tuple<UsageType, int>>();
-            for (var i = 0; i < f.Length; i += 2)
-            {
-                var u = (UsageType)int.Parse(f[i]);
-                var n = int.Parse(f[i + 1]);
-                l.Add(Tuple.Create(u, n));
-            }
-
-            return l;
-        }
-
         public bool ApplyPlan(
             InstallationViewModel installationViewModel,
             CompareLocalstdNetmgrpath compare)
@@ -389,27 +363,6 @@ namespace Dormerio.Models
             var log = ServiceProvider.ILoggingService;
             log.Log(LogLevel.Error, (MethodInfo.GetCurrentMethod()?.Name ?? "?") + " failed due to U:" + uninstdormeRioEmpty + " I:" + instdormeRioEmpty + ".");
             return false;
-        }
-
-        public void DetectInstalledOptionsAndStoreInEngineVariable()
-        {
-            var selection = new List<Tuple<UsageType, int>>();
-            FeatureViewModel.GetDetectionSimplification(
-                    ServiceProvider.Current.GetService<DetectionModel>(ErrorAction.Exception).DataRef.Present,
-                    (c, f) => selection.Add(Tuple.Create(c, f)));
-            // Detected options are flattened into usage,count pairs, the format
-            // GetInstallationOptionFromEngine reads back.
-            var selectionPairs = new int[selection.Count * 2];
-            for (int i = 0; i < selection.Count; i++)
-            {
-                var u = (int)selection[i].Item1;
-                var n = selection[i].Item2;
-                selectionPairs[i * 2 + 0] = u;
-                selectionPairs[i * 2 + 1] = n;
-            }
-
-            var list = string.Join(",", selectionPairs);
-            ServiceProvider.EngineModel.SetEngineVariable(MultiPassModel.DetectionPlan, list);
         }
 
         public void ClearEngineVariable()
