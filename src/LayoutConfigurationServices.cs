@@ -1,5 +1,4 @@
 using Dormerio.Contracts;
-using Dormerio.Customer.Services;
 using Dormerio.Properties;
 using Dormerio.ViewModels;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;

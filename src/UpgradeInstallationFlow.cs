@@ -1,5 +1,4 @@
 using Dormerio.Contracts;
-using Dormerio.Customer.Services;
 using Dormerio.Enums;
 using Dormerio.Models;
 using Dormerio.Properties;

@@ -8,6 +8,7 @@ namespace Dormerio.Contracts
    using System;
    using System.Windows;
    using Dormerio.Helper;
+   using Ookii.Dialogs.Wpf;
 
    public interface IDialogService
    {

@@ -17,7 +17,7 @@ namespace Dormerio.Helper
     public static class UiKit
     {
 
-        public static Inline NewCallToExplorerForFilename(string filePath, bool showExplore)
+        public static System.Windows.Documents.Inline NewCallToExplorerForFilename(string filePath, bool showExplore)
         {
             FileInfo   filf = new FileInfo(filePath);
             Run        run  = showExplore ? new Run(Properties.Resources.Txt_ShowExplorer + " " + filf.Name) : (new Run(filf.Name));
@@ -33,7 +33,7 @@ namespace Dormerio.Helper
             return link;
         }
 
-        public static List<Inline> NewAdminRunOfFilename(string filePath, EventHandler exitCallback = null)
+        public static List<System.Windows.Documents.Inline> NewAdminRunOfFilename(string filePath, EventHandler exitCallback = null)
         {
             FileInfo   filf = new FileInfo(filePath);
             // Three spaces separate the link from the text before it.
@@ -64,7 +64,7 @@ namespace Dormerio.Helper
                                   ServiceProvider.ILoggingService.Log(LogLevel.Verbose, "Start-Process " + filePath + " " + ex.Message);
                               }
                           };
-            return new List<Inline>() { run0, link };
+            return new List<System.Windows.Documents.Inline>() { run0, link };
         }
 
         public static Paragraph NewParagraph()

@@ -5,7 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Dormerio.GlobalIncludes__ObvoNia_UtilityLanguage;
+using GlobalIncludes__ObvoNia_UtilityLanguage;
 
 #endregion
 

@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using Dormerio.Contracts;
 using Dormerio.Enums;
-using Dormerio.GlobalIncludes__ObvoNia_UtilityLanguage;
+using GlobalIncludes__ObvoNia_UtilityLanguage;
 using Dormerio.Helper.PrettyException;
 using Dormerio.ViewModels;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;

@@ -1,11 +1,10 @@
 using Dormerio.Enums;
-using BuildConfiguration;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Nini.Config;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static BuildConfiguration.ContentNugget;
+using static Dormerio.BuildConfiguration;
 using Dormerio.Contracts;
 using Dormerio.Helper;
 using Dormerio.ViewModels;
@@ -56,7 +55,7 @@ namespace Dormerio.Models
             // content, and the last assignment wins.
             if (supportedPackages == null)
             {
-                BuildConfiguration.BuildConfiguration config = ServiceProvider.DormerioServices.Configuration;
+                BuildConfiguration config = ServiceProvider.DormerioServices.Configuration;
                 List<ContentNugget> cn = ContentNugget.Read(config);
                 List<string> packages = new List<string>();
                 foreach (var nugget in cn)
@@ -153,7 +152,7 @@ namespace Dormerio.Models
 
         public static IPlanPackageAndFeatures ReadPlanModel(PlanModel model, Plan masterPlan)
         {
-            BuildConfiguration.BuildConfiguration config = ServiceProvider.DormerioServices.Configuration;
+            BuildConfiguration config = ServiceProvider.DormerioServices.Configuration;
             List<ContentNugget> contentNuggets = ContentNugget.Read(config);
             Dictionary<string, PackageData> PackageData = ServiceProvider.DetectionModel.Data;
             Dictionary<string, RelatedPackageData> rmd = ServiceProvider.DetectionModel.RelatedPackages;
@@ -568,6 +567,8 @@ namespace Dormerio.Models
 
             return result;
         }
+
+        public bool AddCountryInRegion(string packageId) => masterPlan?.AddCountryInRegion(packageId) ?? false;
 
         public bool IsApplyFeature(ApplyType test, string packageId)
         {

@@ -1,5 +1,6 @@
 using Dormerio.Contracts;
 using Dormerio.Helper;
+using Ookii.Dialogs.Wpf;
 using Dormerio.Dialogs;
 using System;
 using System.Windows;

@@ -24,6 +24,7 @@ using System.Xml;
 using Dormerio.Contracts;
 using Dormerio.Enums;
 using Dormerio.Helper;
+using Ookii.Dialogs.Wpf;
 using Dormerio.Helper.PrettyException;
 using Dormerio.Models;
 using Dormerio.Models.PreviousDormerio;

@@ -7,7 +7,6 @@ using System;
 using System.Windows;
 using System.Windows.Navigation;
 using Dormerio.Contracts;
-using Dormerio.Common;
 
 namespace Dormerio.Views
 {

@@ -35,6 +35,7 @@ namespace Dormerio.WindowsInstallerXml
    using GlobalIncludes__ObvoNia_UtilityLanguage;
    using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
    using Newtonsoft.Json;
+   using Ookii.Dialogs.Wpf;
    using Application = System.Windows.Application;
    using Button = System.Windows.Controls.Button;
    using MessageBox = System.Windows.MessageBox;

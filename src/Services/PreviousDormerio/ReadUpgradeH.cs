@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using Dormerio.Models;
 
 using System.Text.RegularExpressions;
 
