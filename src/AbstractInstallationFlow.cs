@@ -106,7 +106,7 @@ namespace Dormerio
 				}
 				else
 				{
-					_ = iLoggingService.Log(LogLevel.Error, string.Format("Can't navigate to {0} since description has no steps.", description), "#L#", "NavigateToDescription");
+					iLoggingService.Log(LogLevel.Error, string.Format("Can't navigate to {0} since description has no steps.", description), "#L#", "NavigateToDescription");
 					// CurrentDescription and CurrentBreadCrumbs have already been switched above,
 					// but the displayed page stays the same.
 					return currentStep;
@@ -145,7 +145,7 @@ namespace Dormerio
 				}
 				else
 				{
-					_ = iLoggingService.Log(LogLevel.Error, string.Format("Can't navigate to {0} since no supporting page found.", state), "#L#", "NavigateToInstallState");
+					iLoggingService.Log(LogLevel.Error, string.Format("Can't navigate to {0} since no supporting page found.", state), "#L#", "NavigateToInstallState");
 					return currentStep;
 				}
 			}

@@ -46,6 +46,8 @@ namespace Dormerio
             }
         }
 
+        public static IInstaller IInstaller => Current.GetService<IInstaller>(ErrorAction.Exception);
+
         public static MultiPassModel MultiPassModel => Current.GetService<MultiPassModel>(ErrorAction.Exception);
 
         public static InstallationViewModel InstallationViewModel => Current.GetService<InstallationViewModel>(ErrorAction.Exception);

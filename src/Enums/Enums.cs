@@ -210,6 +210,15 @@ public enum SysTest
     SystemStop = 11,
     SystemWarning = 12,
     SystemGo = 13,
+
+    // The names SysTestModel records: not run yet, another exit code and an exception, and the
+    // three exit codes of the test program.
+    NoYet = TestUntest,
+    Error = TestFailed,
+    Alt = TestUnclear,
+    Throw = SystemStop,
+    Cancel = SystemWarning,
+    Pass = SystemGo,
 }
 
 /// <summary>Uninstall mode.</summary>

@@ -130,7 +130,7 @@ namespace Dormerio.Helper
             // For example, tag Setup with version 2.1.0 gives "Preliminary Error Setup.2.1.0.zip"
             // in the temp folder; the name has no random part, so each call with the same state
             // returns the same path.
-            var probation = detection.BundleSuccessor != null ? detection.BundleSuccessor.Version : engine.Version;
+            var probation = detection.BundleFromUpdate != null ? detection.BundleFromUpdate.Version : engine.Version;
 
             var tempPath = IOPath.GetTempPath();
             var result = IOPath.Combine(tempPath, $"Preliminary Error {engine.Tag}.{probation}.zip");

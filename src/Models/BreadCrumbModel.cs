@@ -6,7 +6,7 @@ namespace Dormerio.Models
 	/// </summary>
 	public class BreadCrumbModel
 	{
-		public BreadCrumbModel(string label, bool disableOtherBreadCrumbs, int phaseStartIndex, int phaseEndIndex, int? navigationIndex)
+		public BreadCrumbModel(string label, bool disableOtherBreadCrumbs, int phaseStartIndex, int phaseEndIndex, int? navigationIndex = null)
 		{
 			Label = label;
 			DisableOtherBreadCrumbs = disableOtherBreadCrumbs;

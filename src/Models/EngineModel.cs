@@ -84,6 +84,9 @@ namespace Dormerio.Models
       }
     }
 
+    /// <summary>The build tag that Run sets from the build configuration; null while unset.</summary>
+    public string Tag => this.Engine.StringVariables.Contains("BuildTag") ? this.Engine.StringVariables["BuildTag"] : null;
+
     public LaunchAction PlannedAction
     {
       get => this.plannedAction;

@@ -423,13 +423,13 @@ namespace Dormerio.Models
                 switch (pm.InsRepMod)
                 {
                     case LaunchAction.Install:
-                        res.nfpRequestState = RequestState.Local;
+                        res.nfpRequestState = RequestState.Present;
                         break;
                     case LaunchAction.Repair:
                         res.nfpRequestState = RequestState.Present;
                         break;
                     case LaunchAction.Modify:
-                        res.nfpRequestState = RequestState.Local;
+                        res.nfpRequestState = RequestState.Present;
                         break;
                     case LaunchAction.UpdateReplace:
                         res.nfpRequestState = RequestState.Present;
@@ -892,7 +892,7 @@ namespace Dormerio.Models
             {
                 if (this.IsRegionInTrait(current.Key, trait))
                 {
-                    // Every removing state clears AtAbsent; only Local and Present keep the region
+                    // Every removing state clears AtAbsent; only Present keeps the region
                     // in absent handling. Any other state leaves the region unchanged.
                     switch (requestState)
                     {
@@ -911,10 +911,6 @@ namespace Dormerio.Models
                         case RequestState.Cache:
                             current.Value.AtPresent = RequestState.Absent;
                             current.Value.AtAbsent = false;
-                            break;
-                        case RequestState.Local:
-                            current.Value.AtPresent = RequestState.Local;
-                            current.Value.AtAbsent = true;
                             break;
                         case RequestState.Present:
                             current.Value.AtPresent = RequestState.Present;

@@ -392,6 +392,12 @@ namespace Dormerio.Properties {
             }
         }
         
+        public static string Error_NoPreviousDormerio {
+            get {
+                return ResourceManager.GetString("Error_NoPreviousDormerio", resourceCulture);
+            }
+        }
+        
         public static string Error_NoNewContent {
             get {
                 return ResourceManager.GetString("Error_NoNewContent", resourceCulture);
@@ -839,6 +845,18 @@ namespace Dormerio.Properties {
         public static string Tltp_Descript_Uninstall {
             get {
                 return ResourceManager.GetString("Tltp_Descript_Uninstall", resourceCulture);
+            }
+        }
+        
+        public static string Txt_RunRepairScript {
+            get {
+                return ResourceManager.GetString("Txt_RunRepairScript", resourceCulture);
+            }
+        }
+        
+        public static string Txt_ShowExplorer {
+            get {
+                return ResourceManager.GetString("Txt_ShowExplorer", resourceCulture);
             }
         }
         

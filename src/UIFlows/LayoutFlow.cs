@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Dormerio.Contracts;
 using Dormerio.Enums;
 using Dormerio.Models;
 using Dormerio.ViewModels;

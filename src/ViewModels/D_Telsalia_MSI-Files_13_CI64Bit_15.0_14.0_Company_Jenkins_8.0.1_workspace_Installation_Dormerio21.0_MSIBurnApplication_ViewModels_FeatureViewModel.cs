@@ -123,7 +123,7 @@ namespace Dormerio.ViewModels
       // Only a new installation or a reinstallation sets the plan type from insRepMod. Any other
       // upgrade option takes its plan from the previous installation, and insRepMod is then used
       // only for InsRepMod.
-      if ((rootVm.UpgradeViewRadio == UpgradeOption.Reinstallation) || (rootVm.UpgradeViewRadio == UpgradeOption.NewInstallation))
+      if ((rootVm.UpgradeViewRadio == UpgradeOption.None) || (rootVm.UpgradeViewRadio == UpgradeOption.NewInstallation))
       {
         switch(insRepMod)
         {

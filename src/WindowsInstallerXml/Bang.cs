@@ -177,7 +177,7 @@ namespace Dormerio.WindowsInstallerXml
             return;
          }
 
-         engineModel.SetPlannedAction(action);
+         engineModel.PlannedAction = action;
          engineModel.Engine.Plan(engineModel.PlannedAction);
       }
 

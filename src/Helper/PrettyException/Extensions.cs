@@ -58,6 +58,24 @@ namespace Dormerio.Helper.PrettyException
         }
 
         /// <summary>
+        /// One line per exception and nested exception up to <paramref name="maxDepth"/>, indented by
+        /// its depth: type, message and stack trace; Descending puts the innermost first.
+        /// </summary>
+        public static string ToPrettyString<TException>(this TException exception, ExceptionOrder order = ExceptionOrder.Ascending, int maxDepth = int.MaxValue)
+            where TException : Exception
+        {
+            IEnumerable<Tuple<Exception, int>> exceptions = exception.GetInnerExceptions().Where(e => e.Item2 <= maxDepth);
+            if (order == ExceptionOrder.Descending) { exceptions = exceptions.Reverse(); }
+
+            StringBuilder result = new StringBuilder();
+            foreach (Tuple<Exception, int> e in exceptions)
+            {
+                result.AppendLine($"{new string(' ', 2 * e.Item2)}{e.Item1.GetType().FullName}: {e.Item1.Message} {e.Item1.StackTrace}");
+            }
+            return result.ToString();
+        }
+
+        /// <summary>
         /// Set difference that compares projected values. Like Except, it is deferred and returns
         /// each distinct projected value from first only once.
         /// </summary>
