@@ -277,7 +277,7 @@ namespace Dormerio.Models
         /// AtUpgradeInstallShield when the id is null or empty, and AtUpgradeNone outside the
         /// Upgrade and DataCopy options.
         /// </summary>
-        private short IsAtUpgrade
+        private int IsAtUpgrade
         {
             get
             {

@@ -471,7 +471,7 @@ namespace Dormerio.WindowsInstallerXml
 
                if (progress.WriteToPipe)
                {
-                  progress.PipePatchInstaller.WriteLine($"ERROR:{message}", throwOnFailure: true);
+                  progress.PipePatchInstaller.WriteLine($"ERROR:{message}", closePipe: true);
                }
             }
             else if (logging != null)
@@ -491,7 +491,7 @@ namespace Dormerio.WindowsInstallerXml
                {
                   progress.PipePatchInstaller.WriteLine(
                      $"ERROR:A serious error occurred.\nFor further information see {logFile}",
-                     throwOnFailure: true);
+                     closePipe: true);
                }
             }
          }

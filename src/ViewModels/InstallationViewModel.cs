@@ -1,0 +1,169 @@
+namespace Dormerio.ViewModels
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Net.NetworkInformation;
+    using System.Windows.Input;
+    using Dormerio.Contracts;
+    using Dormerio.Enums;
+    using Dormerio.Models;
+    using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+    using Microsoft.Tools.WindowsInstallerXml.UX;
+
+    /// <summary>
+    /// Takes the result of detection, plans the chosen action and hands the plan's request states to the engine.
+    /// </summary>
+    public class InstallationViewModel : PropertyNotifyBase
+    {
+        private readonly RootViewModel rootViewModel;
+        private string headline;
+        private IPlanPackageAndFeatures plan;
+        private IPlanNative planNative;
+        private ICommand installCommand, modifyCommand, repairCommand, uninstallCommand, closeCommand, tryAgainCommand;
+
+        public InstallationViewModel(RootViewModel rootViewModel)
+        {
+            this.rootViewModel = rootViewModel;
+            BootstrapperApplication bootstrapper = ServiceProvider.EngineModel.Bootstrapper;
+            bootstrapper.PlanRelatedBundle += (s, e) => this.planNative?.HashPlanRelatedBundle(e);
+            bootstrapper.PlanPackageBegin += this.PlanPackageBegin;
+            bootstrapper.PlanMsiFeature += this.PlanMsiFeature;
+            bootstrapper.PlanComplete += this.PlanComplete;
+            bootstrapper.ApplyComplete += this.ApplyComplete;
+        }
+
+        public string Headline
+        {
+            get => this.headline;
+            set
+            {
+                this.headline = value;
+                this.OnPropertyChanged(nameof(this.Headline));
+            }
+        }
+
+        /// <summary>Set when a settings file chose the options, so no default features are added.</summary>
+        public bool IsSettingsFileUsed { get; set; }
+
+        /// <summary>Set when an earlier installation is in the way and the user should uninstall it first.</summary>
+        public bool AskUserToUninstall { get; set; }
+
+        public ICommand InstallCommand => this.installCommand ??= new RelayCommand(param => this.PlanByOptions(LaunchAction.Install));
+
+        public ICommand ModifyCommand => this.modifyCommand ??= new RelayCommand(param => this.PlanByOptions(LaunchAction.Modify));
+
+        public ICommand RepairCommand => this.repairCommand ??= new RelayCommand(param => this.PlanByOptions(LaunchAction.Repair));
+
+        public ICommand UninstallCommand => this.uninstallCommand ??= new RelayCommand(param => this.PlanByOptions(LaunchAction.Uninstall));
+
+        public ICommand CloseCommand => this.closeCommand ??= new RelayCommand(param => ServiceProvider.IInstaller.Close());
+
+        /// <summary>After a failure, starts the flow again from its first page.</summary>
+        public ICommand TryAgainCommand => this.tryAgainCommand ??= new RelayCommand(param =>
+        {
+            ServiceProvider.EngineModel.Result = 0;
+            this.rootViewModel.InstallState = InstallationState.Waiting;
+            this.rootViewModel.InitFlow();
+        });
+
+        public bool CheckForInternetConnection() => NetworkInterface.GetIsNetworkAvailable();
+
+        /// <summary>
+        /// Runs when detection ends: sets the detection state from what was found and moves the install state on.
+        /// </summary>
+        public void InitialiseAfterDetection(object sender, DetectCompleteEventArgs e)
+        {
+            this.rootViewModel.DetectState = CalcDetectionState(ServiceProvider.DetectionModel, ServiceProvider.EngineModel.Command.Resume);
+            this.rootViewModel.InstallState = e.Status >= 0 ? InstallationState.Waiting : InstallationState.Failed;
+            var engineModel = ServiceProvider.EngineModel;
+            if (e.Status >= 0 && !engineModel.ShowUi)
+            {
+                if (engineModel.Command.Action == LaunchAction.Layout) ServiceProvider.IInstaller.PlanLayout();
+                else this.PlanByOptions(engineModel.Command.Action);
+            }
+        }
+
+        public static DetectionState CalcDetectionState(DetectionModel detection, ResumeType resume)
+        {
+            if (resume == ResumeType.Reboot || resume == ResumeType.Suspend || resume == ResumeType.Interrupted) return DetectionState.Resume;
+            if (detection.BundleFromUpdate != null)
+            {
+                if (detection.BundleFromUpdate.Operation == RelatedOperation.Downgrade) return DetectionState.Downgrade;
+                return detection.RelatedPackages.Values.Any(p => p.Operation == RelatedOperation.Downgrade) ? DetectionState.NewerWithDowngrade : DetectionState.Newer;
+            }
+
+            return detection.IsInstalled ? DetectionState.Present : DetectionState.Absent;
+        }
+
+        /// <summary>Plans a plan that the multi-pass model read.</summary>
+        public void RunPlanByMultiPass(Plan multiPassPlan)
+        {
+            this.planNative = null;
+            this.plan = multiPassPlan;
+            ServiceProvider.IInstaller.Plan(multiPassPlan.Launch);
+        }
+
+        /// <summary>Plans a modification whose request states the given native plan decides.</summary>
+        public void PlanNativeAndModify(IPlanNative native)
+        {
+            this.plan = null;
+            this.planNative = native;
+            ServiceProvider.IInstaller.Plan(LaunchAction.Modify);
+        }
+
+        private void PlanByOptions(LaunchAction action)
+        {
+            this.planNative = null;
+            if (action != LaunchAction.Uninstall) ServiceProvider.FeatureViewModel.CalculatePlanModel(action);
+            this.plan = action == LaunchAction.Uninstall ? null : Plan.ReadPlanModel(ServiceProvider.PlanModel);
+            ServiceProvider.IInstaller.Plan(action);
+        }
+
+        private void PlanPackageBegin(object sender, PlanPackageBeginEventArgs e)
+        {
+            if (this.planNative != null)
+            {
+                this.planNative.HasPlanPackageBegin(e);
+            }
+            else if (this.plan != null)
+            {
+                if (this.plan.CalculatePackageidAtPresent().TryGetValue(e.PackageId, out RequestState state)) e.State = state;
+                else if (this.plan.CalculatePackageidAtAbsentDoPresent().Contains(e.PackageId)) e.State = RequestState.Present;
+                else if (this.plan.CalculatePackageidAtAbsentDoAbsent().Contains(e.PackageId)) e.State = RequestState.Absent;
+            }
+        }
+
+        private void PlanMsiFeature(object sender, PlanMsiFeatureEventArgs e)
+        {
+            if (this.planNative != null)
+            {
+                this.planNative.HasPlanMsiFeature(e);
+            }
+            else if (this.plan != null && this.plan.CalculateFeatures().TryGetValue(e.PackageId, out HashSet<string> features))
+            {
+                e.State = features.Contains(e.FeatureId) ? FeatureState.Local : this.plan.UnusedFeatureToAbsent ? FeatureState.Absent : e.State;
+            }
+        }
+
+        private void PlanComplete(object sender, PlanCompleteEventArgs e)
+        {
+            this.planNative?.PlanComplete(e);
+            if (e.Status < 0)
+            {
+                ServiceProvider.EngineModel.Result = e.Status;
+                this.rootViewModel.InstallState = InstallationState.Failed;
+                return;
+            }
+
+            this.rootViewModel.InstallState = InstallationState.Applying;
+            ServiceProvider.EngineModel.Engine.Apply(ServiceProvider.DialogService.GetWindowHandle());
+        }
+
+        private void ApplyComplete(object sender, ApplyCompleteEventArgs e)
+        {
+            ServiceProvider.EngineModel.Result = e.Status;
+            this.rootViewModel.InstallState = e.Status >= 0 ? InstallationState.Applied : InstallationState.Failed;
+        }
+    }
+}

@@ -1,0 +1,54 @@
+namespace Dormerio.ViewModels
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using Dormerio.Models;
+    using Dormerio.Models.PreviousDormerio;
+    using Dormerio.Services.PreviousDormerio;
+    using Microsoft.Tools.WindowsInstallerXml.UX;
+
+    /// <summary>
+    /// The earlier installation that an upgrade takes its settings from: the newest installed trace of upgrade.h.
+    /// </summary>
+    public class PreviousDormerioViewModel : PropertyNotifyBase
+    {
+        public bool HasContent => this.Active != null;
+
+        public string DisplayName => this.Active?.DisplayName;
+
+        public bool IsWorkgroup => this.Active?.IsWorkgroup ?? false;
+
+        public string CentralPath => this.Active?.PathNet;
+
+        public string ProgramPath => this.Active?.PathProgramFiles;
+
+        public string Country => this.Active?.CountryLanguage[0];
+
+        public string Language => this.Active?.CountryLanguage[1];
+
+        public List<string> NonDefaultCountry => this.Active?.AdditionalCountries ?? new List<string>();
+
+        public List<string> NonDefaultLanguage => this.Active?.AdditionalLanguage ?? new List<string>();
+
+        /// <summary>The product code of an earlier bundle; empty when the earlier installation came without one.</summary>
+        public string BundleId => ServiceProvider.DetectionModel.BundlePreviousDormerio.FirstOrDefault()?.ProductCode ?? string.Empty;
+
+        /// <summary>An earlier installation that no bundle installed (the licence-protected setup before the bundles).</summary>
+        public bool FromWibu => this.HasContent && string.IsNullOrEmpty(this.BundleId);
+
+        public PlanModel PlanModel { get; } = new PlanModel();
+
+        private ReadTracesOfAnInstallation Active => this.GetTracesOfDetectedPrevious().OrderBy(t => t.MainRelease).LastOrDefault();
+
+        public IEnumerable<ReadTracesOfAnInstallation> GetTracesOfDetectedPrevious()
+        {
+            LocalMachine localMachine = ServiceProvider.LocalMachine;
+            if (localMachine.AllPrevious.Count == 0)
+            {
+                new ReadUpgradeH().NewReadTracesOfAnInstallationInLocalMachine(localMachine);
+            }
+
+            return localMachine.AllPrevious.Where(t => t != null && t.IsInstalled);
+        }
+    }
+}
