@@ -1,0 +1,230 @@
+// Stand-in for the WiX v3 Burn engine (a Windows program that can't run here): keeps the engine
+// variables, and on Detect, Plan and Apply calls the bootstrapper application's callbacks from a
+// small bundle description, so the application computes the result itself.
+namespace Burn
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Reflection;
+    using System.Runtime.InteropServices;
+    using System.Text;
+    using System.Text.RegularExpressions;
+    using System.Threading;
+    using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+
+    /// <summary>
+    /// The bundle description has one entry a line:
+    /// "installed true", "package Id State [Feature=State ...]", "related BundleId RelationType Version Operation",
+    /// "relatedmsi PackageId ProductCode Version Operation", "variable Name Value".
+    /// </summary>
+    public class BurnEngine : IBootstrapperEngine
+    {
+        private const int NotFound = unchecked((int)0x80070490);
+        private const int MoreData = unchecked((int)0x800700EA);
+        private readonly List<string[]> bundle;
+        private readonly ManualResetEvent quit = new ManualResetEvent(false);
+
+        public BurnEngine(IEnumerable<string> description)
+        {
+            this.bundle = description.Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Where(p => p.Length > 1 && !p[0].StartsWith("#")).ToList();
+            foreach (var v in this.Entries("variable")) this.Variables[v[1]] = string.Join(" ", v.Skip(2));
+        }
+
+        public IBootstrapperApplication Application { get; set; }
+
+        public Dictionary<string, string> Variables { get; } = new Dictionary<string, string>();
+
+        /// <summary>The request state the application planned for each package.</summary>
+        public Dictionary<string, RequestState> Planned { get; } = new Dictionary<string, RequestState>();
+
+        public LaunchAction? PlannedAction { get; private set; }
+
+        public int? ExitCode { get; private set; }
+
+        public List<string> Log { get; } = new List<string>();
+
+        /// <summary>Creates the bootstrapper application as Burn's managed host does, from the running program's .config.</summary>
+        public IBootstrapperApplication Create(LaunchAction action, Display display, ResumeType resume = ResumeType.None, RelationType relation = RelationType.None)
+        {
+            object command = new Command();
+            var values = new Dictionary<string, object> { ["action"] = action, ["display"] = display, ["resume"] = resume, ["relation"] = relation, ["wzCommandLine"] = string.Empty };
+            foreach (var v in values) typeof(Command).GetField(v.Key, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(command, v.Value);
+            var unboxed = (Command)command;
+            return this.Application = new BootstrapperApplicationFactory().Create(this, ref unboxed);
+        }
+
+        public bool WaitForQuit(int milliseconds) => this.quit.WaitOne(milliseconds);
+
+        public void GetPackageCount(out int pcPackages) => pcPackages = this.Entries("package").Count();
+
+        public int GetVariableNumeric(string wzVariable, out long pllValue)
+        {
+            pllValue = 0;
+            return this.Variables.TryGetValue(wzVariable, out string value) && long.TryParse(value, out pllValue) ? 0 : NotFound;
+        }
+
+        public int GetVariableString(string wzVariable, IntPtr wzValue, ref int pcchValue)
+        {
+            if (!this.Variables.TryGetValue(wzVariable, out string value)) return NotFound;
+            if (wzValue == IntPtr.Zero || pcchValue <= value.Length)
+            {
+                pcchValue = value.Length + 1;
+                return MoreData;
+            }
+
+            Marshal.Copy((value + "\0").ToCharArray(), 0, wzValue, value.Length + 1);
+            pcchValue = value.Length;
+            return 0;
+        }
+
+        public int GetVariableVersion(string wzVariable, out long pqwValue)
+        {
+            pqwValue = 0;
+            if (!this.Variables.TryGetValue(wzVariable, out string value) || !Version.TryParse(value, out Version v)) return NotFound;
+            pqwValue = ((long)v.Major << 48) | ((long)v.Minor << 32) | ((long)Math.Max(v.Build, 0) << 16) | (long)Math.Max(v.Revision, 0);
+            return 0;
+        }
+
+        public int FormatString(string wzIn, StringBuilder wzOut, ref int pcchOut)
+        {
+            string value = Regex.Replace(wzIn, @"\[(\w+)\]", m => this.Variables.TryGetValue(m.Groups[1].Value, out string v) ? v : string.Empty);
+            if (wzOut == null || pcchOut <= value.Length)
+            {
+                pcchOut = value.Length + 1;
+                return MoreData;
+            }
+
+            wzOut.Clear().Append(value);
+            pcchOut = value.Length;
+            return 0;
+        }
+
+        public int EscapeString(string wzIn, StringBuilder wzOut, ref int pcchOut) => this.FormatString(wzIn.Replace("[", "[\\[]"), wzOut, ref pcchOut);
+
+        public void EvaluateCondition(string wzCondition, out bool pf) => pf = this.Variables.ContainsKey(wzCondition);
+
+        void IBootstrapperEngine.Log(LogLevel level, string wzMessage)
+        {
+            lock (this.Log) this.Log.Add(wzMessage);
+            Console.WriteLine("[{0}] {1}", level, wzMessage);
+        }
+
+        public void SendEmbeddedError(int dwErrorCode, string wzMessage, int dwUIHint, out int pnResult) => pnResult = 0;
+
+        public void SendEmbeddedProgress(int dwProgressPercentage, int dwOverallProgressPercentage, out int pnResult) => pnResult = 0;
+
+        public void SetUpdate(string wzLocalSource, string wzDownloadSource, long qwValue, UpdateHashType hashType, byte[] rgbHash, int cbHash)
+        {
+        }
+
+        public void SetLocalSource(string wzPackageOrContainerId, string wzPayloadId, string wzPath)
+        {
+        }
+
+        public void SetDownloadSource(string wzPackageOrContainerId, string wzPayloadId, string wzUrl, string wzUser, string wzPassword)
+        {
+        }
+
+        public void SetVariableNumeric(string wzVariable, long llValue) => this.Variables[wzVariable] = llValue.ToString();
+
+        public void SetVariableString(string wzVariable, IntPtr wzValue) => this.Variables[wzVariable] = Marshal.PtrToStringUni(wzValue);
+
+        public void SetVariableVersion(string wzVariable, long qwValue) => this.Variables[wzVariable] = new Version((int)(qwValue >> 48), (int)(qwValue >> 32 & 0xFFFF), (int)(qwValue >> 16 & 0xFFFF), (int)(qwValue & 0xFFFF)).ToString();
+
+        public void CloseSplashScreen()
+        {
+        }
+
+        /// <summary>Like Burn, detects on the engine's own thread and returns at once.</summary>
+        public void Detect(IntPtr hwndParent) => new Thread(this.RunDetect).Start();
+
+        public void Plan(LaunchAction action)
+        {
+            this.PlannedAction = action;
+            new Thread(this.RunPlan).Start();
+        }
+
+        public int Elevate(IntPtr hwndParent) => 0;
+
+        public void Apply(IntPtr hwndParent) => new Thread(this.RunApply).Start();
+
+        public void Quit(int dwExitCode)
+        {
+            this.ExitCode = dwExitCode;
+            this.quit.Set();
+        }
+
+        public void LaunchApprovedExe(IntPtr hwndParent, string wzApprovedExeForElevationId, string wzArguments, int dwWaitForInputIdleTimeout)
+        {
+        }
+
+        private IEnumerable<string[]> Entries(string kind) => this.bundle.Where(p => p[0] == kind);
+
+        private void RunDetect()
+        {
+            var app = this.Application;
+            app.OnDetectBegin(this.Entries("installed").Any(p => p[1] == "true"), this.Entries("package").Count());
+            foreach (var r in this.Entries("related"))
+            {
+                app.OnDetectRelatedBundle(r[1], Parse<RelationType>(r[2]), string.Empty, true, Pack(r[3]), Parse<RelatedOperation>(r[4]));
+            }
+
+            foreach (var p in this.Entries("package"))
+            {
+                app.OnDetectPackageBegin(p[1]);
+                foreach (var r in this.Entries("relatedmsi").Where(r => r[1] == p[1]))
+                {
+                    app.OnDetectRelatedMsiPackage(p[1], r[2], true, Pack(r[3]), Parse<RelatedOperation>(r[4]));
+                }
+
+                foreach (var f in p.Skip(3).Select(f => f.Split('=')))
+                {
+                    app.OnDetectMsiFeature(p[1], f[0], Parse<FeatureState>(f[1]));
+                }
+
+                app.OnDetectPackageComplete(p[1], 0, Parse<PackageState>(p[2]));
+            }
+
+            app.OnDetectComplete(0);
+        }
+
+        private void RunPlan()
+        {
+            var app = this.Application;
+            app.OnPlanBegin(this.Entries("package").Count());
+            foreach (var p in this.Entries("package"))
+            {
+                var state = RequestState.None;
+                app.OnPlanPackageBegin(p[1], ref state);
+                foreach (var f in p.Skip(3).Select(f => f.Split('=')))
+                {
+                    var feature = Parse<FeatureState>(f[1]);
+                    app.OnPlanMsiFeature(p[1], f[0], ref feature);
+                }
+
+                lock (this.Planned) this.Planned[p[1]] = state;
+                app.OnPlanPackageComplete(p[1], 0, Parse<PackageState>(p[2]), state, ActionState.None, ActionState.None);
+            }
+
+            app.OnPlanComplete(0);
+        }
+
+        private void RunApply()
+        {
+            var app = this.Application;
+            app.OnApplyBegin();
+            app.OnProgress(50, 50);
+            app.OnProgress(100, 100);
+            app.OnApplyComplete(0, ApplyRestart.None);
+        }
+
+        private static T Parse<T>(string text) where T : struct => (T)Enum.Parse(typeof(T), text, true);
+
+        private static long Pack(string version)
+        {
+            var v = Version.Parse(version);
+            return ((long)v.Major << 48) | ((long)v.Minor << 32) | ((long)Math.Max(v.Build, 0) << 16) | (long)Math.Max(v.Revision, 0);
+        }
+    }
+}
