@@ -78,9 +78,9 @@ namespace Dormerio.Services
             // are not missed.
             this.SubscribEvents();
 
-            this.Bootstrapper.Engine.Detect(wnd);
-
             this.continueWith = continueWith;
+
+            this.Bootstrapper.Engine.Detect(wnd);
         }
 
 

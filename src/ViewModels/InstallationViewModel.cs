@@ -26,6 +26,8 @@ namespace Dormerio.ViewModels
         {
             this.rootViewModel = rootViewModel;
             BootstrapperApplication bootstrapper = ServiceProvider.EngineModel.Bootstrapper;
+            bootstrapper.PlanBegin += (s, e) => this.planNative?.PlanBegin(e);
+            bootstrapper.PlanPackageComplete += (s, e) => this.planNative?.PlanPackageComplete(e);
             bootstrapper.PlanRelatedBundle += (s, e) => this.planNative?.HashPlanRelatedBundle(e);
             bootstrapper.PlanPackageBegin += this.PlanPackageBegin;
             bootstrapper.PlanMsiFeature += this.PlanMsiFeature;
@@ -157,7 +159,7 @@ namespace Dormerio.ViewModels
             }
 
             this.rootViewModel.InstallState = InstallationState.Applying;
-            ServiceProvider.EngineModel.Engine.Apply(ServiceProvider.DialogService.GetWindowHandle());
+            ServiceProvider.EngineModel.Engine.Apply(ServiceProvider.Current.GetService<IDialogService>(ErrorAction.Null)?.GetWindowHandle() ?? IntPtr.Zero);
         }
 
         private void ApplyComplete(object sender, ApplyCompleteEventArgs e)

@@ -47,11 +47,17 @@ namespace Burn
         /// <summary>Creates the bootstrapper application as Burn's managed host does, from the running program's .config.</summary>
         public IBootstrapperApplication Create(LaunchAction action, Display display, ResumeType resume = ResumeType.None, RelationType relation = RelationType.None)
         {
+            var command = NewCommand(action, display, resume, relation);
+            return this.Application = new BootstrapperApplicationFactory().Create(this, ref command);
+        }
+
+        /// <summary>The command line as Burn hands it to the application.</summary>
+        public static Command NewCommand(LaunchAction action, Display display, ResumeType resume = ResumeType.None, RelationType relation = RelationType.None)
+        {
             object command = new Command();
             var values = new Dictionary<string, object> { ["action"] = action, ["display"] = display, ["resume"] = resume, ["relation"] = relation, ["wzCommandLine"] = string.Empty };
             foreach (var v in values) typeof(Command).GetField(v.Key, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(command, v.Value);
-            var unboxed = (Command)command;
-            return this.Application = new BootstrapperApplicationFactory().Create(this, ref unboxed);
+            return (Command)command;
         }
 
         public bool WaitForQuit(int milliseconds) => this.quit.WaitOne(milliseconds);
