@@ -28,7 +28,8 @@ namespace Dormerio.Tests
 
         private class Installer : IInstaller
         {
-            public XElement BootstrapperApplicationData => null;
+            public static XElement Data;
+            public XElement BootstrapperApplicationData => Data;
             public void Plan(LaunchAction action) => ServiceProvider.EngineModel.Engine.Plan(action);
             public void PlanLayout() => this.Plan(LaunchAction.Layout);
             public void LaunchUrl(string uri) { }
@@ -94,6 +95,7 @@ namespace Dormerio.Tests
             Await(root, InstallationState.Applied);
             Assert.Equal(LaunchAction.Uninstall, engine.PlannedAction);
             Assert.Equal(0, ServiceProvider.EngineModel.Result);
+            Assert.Contains(engine.Log, line => line.Contains("PlanBeginEventArgs"));
         }
 
         [Fact]
@@ -107,6 +109,31 @@ namespace Dormerio.Tests
             Assert.Equal(RequestState.Absent, engine.Planned["Old"]);
             Assert.Equal(RequestState.None, engine.Planned["Prg"]);
             Assert.Equal("amus", engine.Variables["PrgReinstallMode"]);
+        }
+    
+        [Fact]
+        public void InstallStateChangeCallsBackOnceAndANewInstallationSimplifiesToN()
+        {
+            int calls = 0;
+            var root = new RootViewModel(() => calls++, string.Empty, string.Empty, null, false);
+            root.InstallState = InstallationState.Waiting;
+            root.InstallState = InstallationState.Waiting;
+            Assert.Equal(1, calls);
+            Assert.Equal('N', root.GetSimplificationOfFlowForNewModifyRepair());
+        }
+
+        [Fact]
+        public void VersionComparisonShowsDowngradedPackagesWithInstalledAndBundledVersions()
+        {
+            Installer.Data = XElement.Parse("<BootstrapperApplicationData xmlns='http://schemas.microsoft.com/wix/2010/BootstrapperApplicationData'><WixPackageProperties Package='Prg' DisplayName='Program' Version='21.0.0.0' /></BootstrapperApplicationData>");
+            DetectionModel.BootstrapperApplicationData = Installer.Data;
+            Start(ResumeType.None, "related {B1} Upgrade 20.0 MajorUpgrade", "package Prg Present");
+            var detection = ServiceProvider.DetectionModel;
+            detection.RelatedPackages.Add("Prg", new RelatedPackageData { Version = new Version(22, 0), Operation = RelatedOperation.Downgrade });
+            Assert.Equal(DetectionState.NewerWithDowngrade, InstallationViewModel.CalcDetectionState(detection, ResumeType.None));
+            var comparison = Assert.Single(new VersionViewModel().BuildVersionComparison(true, true));
+            Assert.True(comparison.IsDowngrade());
+            Assert.Equal(("Program", "22.0", "21.0.0.0"), (comparison.DisplayName, comparison.Related, comparison.Bundle));
         }
     }
 }
