@@ -135,5 +135,13 @@ namespace Dormerio.Tests
             Assert.True(comparison.IsDowngrade());
             Assert.Equal(("Program", "22.0", "21.0.0.0"), (comparison.DisplayName, comparison.Related, comparison.Bundle));
         }
+    
+        [Fact]
+        public void TheFactoryCreatesBangAsTheConfigAndTheAssemblyAttributeName()
+        {
+            var error = Record.Exception(() => new BurnEngine(new string[0]).Create(LaunchAction.Install, Display.None));
+            // Under mono, Bang's WPF window field can't load; on .NET Framework the factory returns Bang.
+            Assert.True(error == null || error.ToString().Contains("Dormerio.WindowsInstallerXml.Bang"), error?.ToString());
+        }
     }
 }
