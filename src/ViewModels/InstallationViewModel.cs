@@ -20,13 +20,16 @@ namespace Dormerio.ViewModels
         private string headline;
         private IPlanPackageAndFeatures plan;
         private IPlanNative planNative;
+        private Dictionary<string, RequestState> atPresent;
+        private HashSet<string> atAbsentDoPresent, atAbsentDoAbsent;
+        private Dictionary<string, HashSet<string>> features;
         private ICommand installCommand, modifyCommand, repairCommand, uninstallCommand, closeCommand, tryAgainCommand;
 
         public InstallationViewModel(RootViewModel rootViewModel)
         {
             this.rootViewModel = rootViewModel;
             BootstrapperApplication bootstrapper = ServiceProvider.EngineModel.Bootstrapper;
-            bootstrapper.PlanBegin += (s, e) => this.planNative?.PlanBegin(e);
+            bootstrapper.PlanBegin += this.PlanBegin;
             bootstrapper.PlanPackageComplete += (s, e) => this.planNative?.PlanPackageComplete(e);
             bootstrapper.PlanRelatedBundle += (s, e) => this.planNative?.HashPlanRelatedBundle(e);
             bootstrapper.PlanPackageBegin += this.PlanPackageBegin;
@@ -122,6 +125,16 @@ namespace Dormerio.ViewModels
             ServiceProvider.IInstaller.Plan(action);
         }
 
+        /// <summary>The plan's request states are computed once a planning run, not for each package and feature.</summary>
+        private void PlanBegin(object sender, PlanBeginEventArgs e)
+        {
+            this.planNative?.PlanBegin(e);
+            this.atPresent = this.plan?.CalculatePackageidAtPresent();
+            this.atAbsentDoPresent = this.plan?.CalculatePackageidAtAbsentDoPresent();
+            this.atAbsentDoAbsent = this.plan?.CalculatePackageidAtAbsentDoAbsent();
+            this.features = this.plan?.CalculateFeatures();
+        }
+
         private void PlanPackageBegin(object sender, PlanPackageBeginEventArgs e)
         {
             if (this.planNative != null)
@@ -130,9 +143,9 @@ namespace Dormerio.ViewModels
             }
             else if (this.plan != null)
             {
-                if (this.plan.CalculatePackageidAtPresent().TryGetValue(e.PackageId, out RequestState state)) e.State = state;
-                else if (this.plan.CalculatePackageidAtAbsentDoPresent().Contains(e.PackageId)) e.State = RequestState.Present;
-                else if (this.plan.CalculatePackageidAtAbsentDoAbsent().Contains(e.PackageId)) e.State = RequestState.Absent;
+                if (this.atPresent.TryGetValue(e.PackageId, out RequestState state)) e.State = state;
+                else if (this.atAbsentDoPresent.Contains(e.PackageId)) e.State = RequestState.Present;
+                else if (this.atAbsentDoAbsent.Contains(e.PackageId)) e.State = RequestState.Absent;
             }
         }
 
@@ -142,9 +155,9 @@ namespace Dormerio.ViewModels
             {
                 this.planNative.HasPlanMsiFeature(e);
             }
-            else if (this.plan != null && this.plan.CalculateFeatures().TryGetValue(e.PackageId, out HashSet<string> features))
+            else if (this.plan != null && this.features.TryGetValue(e.PackageId, out HashSet<string> packageFeatures))
             {
-                e.State = features.Contains(e.FeatureId) ? FeatureState.Local : this.plan.UnusedFeatureToAbsent ? FeatureState.Absent : e.State;
+                e.State = packageFeatures.Contains(e.FeatureId) ? FeatureState.Local : this.plan.UnusedFeatureToAbsent ? FeatureState.Absent : e.State;
             }
         }
 

@@ -87,8 +87,8 @@ namespace Burn
         public int GetVariableVersion(string wzVariable, out long pqwValue)
         {
             pqwValue = 0;
-            if (!this.Variables.TryGetValue(wzVariable, out string value) || !Version.TryParse(value, out Version v)) return NotFound;
-            pqwValue = ((long)v.Major << 48) | ((long)v.Minor << 32) | ((long)Math.Max(v.Build, 0) << 16) | (long)Math.Max(v.Revision, 0);
+            if (!this.Variables.TryGetValue(wzVariable, out string value) || !Version.TryParse(value, out _)) return NotFound;
+            pqwValue = Pack(value);
             return 0;
         }
 
