@@ -47,14 +47,20 @@ namespace Dormerio.Tests
             public void SubscribeOnUiThread<TU>(object sender, TU args, Action<object, TU> action) where TU : EventArgs => action(sender, args);
         }
 
-        private static (BurnEngine, RootViewModel, InstallationViewModel) Start(ResumeType resume, params string[] bundle)
+        internal static BootstrapperApplication NewApplication(BurnEngine engine, ResumeType resume = ResumeType.None)
         {
-            var engine = new BurnEngine(bundle);
             var app = new Application();
             engine.Application = app;
             var flags = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
             typeof(BootstrapperApplication).GetProperty("Engine").SetValue(app, Activator.CreateInstance(typeof(Engine), flags, null, new object[] { engine }, null));
             typeof(BootstrapperApplication).GetProperty("Command").SetValue(app, BurnEngine.NewCommand(LaunchAction.Install, Display.Full, resume));
+            return app;
+        }
+
+        private static (BurnEngine, RootViewModel, InstallationViewModel) Start(ResumeType resume, params string[] bundle)
+        {
+            var engine = new BurnEngine(bundle);
+            var app = NewApplication(engine, resume);
             var sp = ServiceProvider.Current;
             sp.RegisterInstance(new EngineModel(app));
             sp.RegisterInstance<ILoggingService>(new LoggingService(app));
