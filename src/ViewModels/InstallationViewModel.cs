@@ -121,7 +121,7 @@ namespace Dormerio.ViewModels
         {
             this.planNative = null;
             if (action != LaunchAction.Uninstall) ServiceProvider.FeatureViewModel.CalculatePlanModel(action);
-            this.plan = action == LaunchAction.Uninstall ? null : Plan.ReadPlanModel(ServiceProvider.PlanModel);
+            this.plan = action == LaunchAction.Uninstall ? null : PlanPbc.ReadPlanModel(ServiceProvider.PlanModel, Plan.ReadPlanModel(ServiceProvider.PlanModel));
             ServiceProvider.IInstaller.Plan(action);
         }
 

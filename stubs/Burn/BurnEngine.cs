@@ -38,6 +38,9 @@ namespace Burn
         /// <summary>The request state the application planned for each package.</summary>
         public Dictionary<string, RequestState> Planned { get; } = new Dictionary<string, RequestState>();
 
+        /// <summary>The state the application planned for each feature, as "PackageId/FeatureId".</summary>
+        public Dictionary<string, FeatureState> PlannedFeatures { get; } = new Dictionary<string, FeatureState>();
+
         public LaunchAction? PlannedAction { get; private set; }
 
         public int? ExitCode { get; private set; }
@@ -207,6 +210,7 @@ namespace Burn
                 {
                     var feature = Parse<FeatureState>(f[1]);
                     app.OnPlanMsiFeature(p[1], f[0], ref feature);
+                    lock (this.Planned) this.PlannedFeatures[p[1] + "/" + f[0]] = feature;
                 }
 
                 lock (this.Planned) this.Planned[p[1]] = state;

@@ -57,7 +57,7 @@ namespace Dormerio.Tests
             return app;
         }
 
-        private static (BurnEngine, RootViewModel, InstallationViewModel) Start(ResumeType resume, params string[] bundle)
+        internal static (BurnEngine, RootViewModel, InstallationViewModel) Start(ResumeType resume, params string[] bundle)
         {
             var engine = new BurnEngine(bundle);
             var app = NewApplication(engine, resume);
@@ -77,7 +77,7 @@ namespace Dormerio.Tests
             return (engine, root, installation);
         }
 
-        private static void Await(RootViewModel root, InstallationState state)
+        internal static void Await(RootViewModel root, InstallationState state)
         {
             for (int i = 0; i < 500 && root.InstallState != state; i++) Thread.Sleep(10);
             Assert.Equal(state, root.InstallState);
