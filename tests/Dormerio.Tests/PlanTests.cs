@@ -41,6 +41,28 @@ namespace Dormerio.Tests
         }
 
         [Fact]
+        public void OptionsPlanTheConfiguredPackagesWithTheMatchingFeaturesFoldersAndOverwrite()
+        {
+            DetectionAndPlanTests.Start(ResumeType.None, "installed true", "package prgDE Present DEU.Ctr=Absent ENG.Ctr=Absent Com.Walls=Absent Com.Roofs=Absent",
+                "package prgAT Absent", "package prg64DE Absent", "package prg64AT Absent");
+            BuildConfigurationTests.Write("T", "WibuVersion=7");
+            ServiceProvider.Current.RegisterInstance(new DormerioServices());
+            var model = new PlanModel { Country = "DEU", InsRepMod = LaunchAction.Install, PathPrgMsi = "/opt/dormerio" };
+            model.Com.Add("Walls");
+
+            var plan = PlanPbc.ReadPlanModel(model, Plan.ReadPlanModel(model));
+            Assert.Equal(new[] { "DEU.Ctr", "Com.Walls" }, plan.CalculateFeatures()["prgDE"].ToArray());
+            Assert.Equal(RequestState.Present, plan.CalculatePackageidAtPresent()["prgDE"]);
+            Assert.Equal(RequestState.None, plan.CalculatePackageidAtPresent()["prgAT"]);
+            Assert.Equal("/opt/dormerio", Assert.Single(plan.CalculateInstallFolder()).Value);
+            Assert.Equal(OverwriteMode.Always, Assert.Single(plan.CalculateOverwrite()).Value);
+
+            model.InsRepMod = LaunchAction.Modify;
+            model.Uninstall = Uninstall.LocalOrParallelPrg;
+            Assert.Equal(RequestState.Absent, plan.CalculatePackageidAtPresent()["prgDE"]);
+        }
+
+        [Fact]
         public void ParallelStdStatusFollowsTheNetworkPathAndTheInstalledParts()
         {
             Assert.Equal(CompareLocalstdNetmgrpath.NotInstalled, MultiPassModel.CalculateStatusRegardingParallelStd(true, true, true, " ", "/a"));
