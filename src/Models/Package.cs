@@ -2,50 +2,81 @@
  * A named, serializable snapshot of a package's state. Custom serialization stores only the name
  * and the names of Local features, so a round trip keeps the name and those features only.
  */
-using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Runtime.Serialization;
-
 namespace Dormerio.Models
 {
-  [Serializable]
-  public class Package : PackageData, ISerializable
-  {
-    private const string SerializedLocal = "Local";
-
-    public Package() => this.Name = string.Empty;
-
-    public Package(string name, PackageData packageData)
-    {
-      this.Name = name;
-      this.PackageState = packageData.PackageState;
-      // Assigns the same dictionary instance, so changes to feature states show through both
-      // objects.
-      this.FeatureStates = packageData.FeatureStates;
-    }
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Runtime.Serialization;
+    using Microsoft.Deployment.WindowsInstaller;
+    using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
     /// <summary>
-    /// A deserialized package gets each stored feature as Local; PackageState stays Unknown from
-    /// the base constructor, and absent features are not restored.
+    /// Contains all needed data about one package or features within.
     /// </summary>
-    public Package(SerializationInfo info, StreamingContext context)
+    [Serializable]
+    public class Package : PackageData, ISerializable
     {
-      this.Name = info.GetString("Name");
-      List<string> stringList = (List<string>) info.GetValue("Local", typeof (List<string>));
-      foreach (string key in stringList)
-        this.FeatureStates.Add(key, FeatureState.Local);
-    }
+        private const string SerializedLocal = "Local";
 
-    public string Name { get; set; }
+        public Package(string name, PackageData packageData)
+        {
+            Name = name;
+            PackageState = packageData.PackageState;
+            // The dictionary is shared by reference, not copied, so later changes through either
+            // object show in both.
+            FeatureStates = packageData.FeatureStates;
+        }
 
-    public void GetObjectData(SerializationInfo info, StreamingContext context)
-    {
-      info.AddValue("Name", (object) this.Name);
-      // Only Local features are written; other states are dropped.
-      List<string> list = this.FeatureStates.Where<KeyValuePair<string, FeatureState>>((Func<KeyValuePair<string, FeatureState>, bool>) (p => p.Value == FeatureState.Local)).Select<KeyValuePair<string, FeatureState>, string>((Func<KeyValuePair<string, FeatureState>, string>) (p => p.Key)).ToList<string>();
-      info.AddValue("Local", (object) list);
+        /// <summary>
+        /// Initializes a new instance of the <see cref="Package"/> class.
+        /// </summary>
+        public Package()
+        {
+            Name = string.Empty;
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="Package"/> class. This is used for deserializing.
+        /// </summary>
+        /// <param name="info">The serialization info.</param>
+        /// <param name="context">The serialization context.</param>
+        public Package(SerializationInfo info, StreamingContext context)
+        {
+            // The implicit base constructor has already set PackageState to Unknown and created an
+            // empty FeatureStates, which the loop below fills. The "Name" key must match the one
+            // written in GetObjectData.
+            Name = info.GetString("Name");
+
+            List<string> local = (List<string>)info.GetValue(SerializedLocal, typeof(List<string>));
+            // Only locally installed features are restored, all as Local. Absent features and the
+            // package state are not part of the saved data.
+            foreach (var feature in local)
+            {
+                FeatureStates.Add(feature, Microsoft.Tools.WindowsInstallerXml.Bootstrapper.FeatureState.Local);
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets the name.
+        /// </summary>
+        public string Name { get; set; }
+
+        /// <summary>
+        /// This is used during serialization.
+        /// </summary>
+        /// <param name="info">The serialization info.</param>
+        /// <param name="context">The serialization context.</param>
+        public void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            info.AddValue("Name", Name);
+
+            // Only features whose state is Local are saved. A package with none saves an empty
+            // list, which restores to an empty dictionary.
+            List<string> local =
+                FeatureStates.Where(p => p.Value == Microsoft.Tools.WindowsInstallerXml.Bootstrapper.FeatureState.Local).Select(p => p.Key)
+                        .ToList();
+            info.AddValue(SerializedLocal, local);
+        }
     }
-  }
 }
