@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Dormerio.Tests
 {
-    // Whether a trace is still installed, its paths and settings come from the registry: Windows only.
+    // Whether a trace is still installed, its install paths and the settings of releases before 2022 come from the registry: Windows only.
     public class PreviousInstallationTests
     {
         [Fact]
@@ -41,6 +41,28 @@ namespace Dormerio.Tests
             }
 
             Assert.Throws<InvalidDataException>(() => new ReadTracesOfAnInstallation(new System.Collections.Generic.Dictionary<string, string>()));
+        }
+
+        [Fact]
+        public void NetManagerFileOfARecentReleaseGivesTheWorkgroupNetPathAndNetId()
+        {
+            // Path.Combine drops the common data folder before a rooted tag, so the data folder of this trace is a temporary one.
+            var tag = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            var net = Directory.CreateDirectory(Path.Combine(tag, "Net", "Net")).Parent.FullName;
+            File.WriteAllText(Path.Combine(net, "Net", "Net.Id"), "ID42");
+            var data = new System.Collections.Generic.Dictionary<string, string> { { ReadUpgradeH.Version, "2023" }, { ReadUpgradeH.BuildTag, tag } };
+            var absent = new ReadTracesOfAnInstallation(data, false);
+            Directory.CreateDirectory(Path.Combine(tag, "2023", "Etc"));
+            File.WriteAllText(Path.Combine(tag, "2023", "Etc", "NetManager.xml"), $"<DormerioNetManagerSettings><Active>1</Active><Path>{net}</Path></DormerioNetManagerSettings>");
+            var present = new ReadTracesOfAnInstallation(data, false);
+            Assert.Equal(Path.Combine(tag, "2023"), present.GetPathCPD());
+            Assert.True(present.GetIsNetmanager());
+            Assert.Equal(net, present.GetPathNet());
+            Assert.Equal("ID42", present.GetNetId());
+            Assert.False(absent.GetIsNetmanager());
+            Assert.Null(absent.GetPathNet());
+            Assert.Equal(string.Empty, absent.GetNetId());
+            Directory.Delete(tag, true);
         }
 
         [Fact]
