@@ -76,6 +76,16 @@ namespace Dormerio
 
         public static PlanModel PlanModel => Current.GetService<PlanModel>(ErrorAction.Exception);
 
+        public static ProgressViewModel ProgressViewModel => Current.GetService<ProgressViewModel>(ErrorAction.Exception);
+
+        public static MiscViewModel MiscViewModel => Current.GetService<MiscViewModel>(ErrorAction.Exception);
+
+        public static ModifyViewModel ModifyViewModel => Current.GetService<ModifyViewModel>(ErrorAction.Exception);
+
+        public static VersionViewModel VersionViewModel => Current.GetService<VersionViewModel>(ErrorAction.Exception);
+
+        public static CommandViewModel CommandViewModel => Current.GetService<CommandViewModel>(ErrorAction.Exception);
+
         private Dictionary<Type, object> typeRegistry = new Dictionary<Type, object>();
         private List<Type> level0;
         private List<Type> level1;

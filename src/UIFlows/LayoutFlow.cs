@@ -47,7 +47,7 @@ namespace Dormerio.UIFlows
                 new BreadCrumbModel(Properties.Resources.BreadCrumb_Installation, true, 0, 1)
             };
 
-            this.DescriptionToBreadCrumbs.Add(FlowDescription.Uninstall, layoutBreadCrumb);
+            this.DescriptionToBreadCrumbs.Add(FlowDescription.Layout, layoutBreadCrumb);
 
             this.DefaultDescription = FlowDescription.Layout;
         }

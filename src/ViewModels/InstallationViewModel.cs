@@ -2,11 +2,13 @@ namespace Dormerio.ViewModels
 {
     using System;
     using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
     using System.Net.NetworkInformation;
     using System.Windows.Input;
     using Dormerio.Contracts;
     using Dormerio.Enums;
+    using Dormerio.Helper;
     using Dormerio.Models;
     using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
     using Microsoft.Tools.WindowsInstallerXml.UX;
@@ -23,7 +25,7 @@ namespace Dormerio.ViewModels
         private Dictionary<string, RequestState> atPresent;
         private HashSet<string> atAbsentDoPresent, atAbsentDoAbsent;
         private Dictionary<string, HashSet<string>> features;
-        private ICommand installCommand, modifyCommand, repairCommand, uninstallCommand, closeCommand, tryAgainCommand;
+        private ICommand installCommand, modifyCommand, repairCommand, uninstallCommand, closeCommand, tryAgainCommand, showLogsCommand;
 
         public InstallationViewModel(RootViewModel rootViewModel)
         {
@@ -62,7 +64,33 @@ namespace Dormerio.ViewModels
 
         public ICommand UninstallCommand => this.uninstallCommand ??= new RelayCommand(param => this.PlanByOptions(LaunchAction.Uninstall));
 
-        public ICommand CloseCommand => this.closeCommand ??= new RelayCommand(param => ServiceProvider.IInstaller.Close());
+        /// <summary>Ticked on the result page: the installed program starts when the window closes.</summary>
+        public bool StartProgramOnClose { get; set; }
+
+        /// <summary>Set when the engine asked for a restart at the end of the apply.</summary>
+        public bool RestartRequested { get; set; }
+
+        /// <summary>The bundle's log file, which the engine names.</summary>
+        public string LogFile => ServiceProvider.EngineModel.Engine.StringVariables.Contains("WixBundleLog") ? ServiceProvider.EngineModel.Engine.StringVariables["WixBundleLog"] : null;
+
+        public ICommand ShowLogsCommand => this.showLogsCommand ??= new RelayCommand(param =>
+        {
+            var zip = this.ZipLogs();
+            if (zip != null)
+            {
+                ZipAndExplorer.ShowFileInExplorer(new FileInfo(zip));
+            }
+        });
+
+        public ICommand CloseCommand => this.closeCommand ??= new RelayCommand(param =>
+        {
+            if (this.StartProgramOnClose)
+            {
+                DormeRioLaunchHelper.Launch(ServiceProvider.PathViewModel.InstallPath);
+            }
+
+            ServiceProvider.IInstaller.Close();
+        });
 
         /// <summary>After a failure, starts the flow again from its first page.</summary>
         public ICommand TryAgainCommand => this.tryAgainCommand ??= new RelayCommand(param =>
@@ -73,6 +101,20 @@ namespace Dormerio.ViewModels
         });
 
         public bool CheckForInternetConnection() => NetworkInterface.GetIsNetworkAvailable();
+
+        /// <summary>Zips the bundle's log and the package logs that the engine wrote beside it; returns the zip, or null.</summary>
+        public string ZipLogs()
+        {
+            if (string.IsNullOrEmpty(this.LogFile) || !File.Exists(this.LogFile))
+            {
+                return null;
+            }
+
+            var log = new FileInfo(this.LogFile);
+            var zip = ZipAndExplorer.CalculateErrorZipFullName();
+            var logs = log.Directory.GetFiles(Path.GetFileNameWithoutExtension(log.Name) + "*.log").ToDictionary(file => file.Name, file => file);
+            return ZipAndExplorer.ZipFile(zip, logs) ? zip : null;
+        }
 
         /// <summary>
         /// Runs when detection ends: sets the detection state from what was found and moves the install state on.
@@ -178,6 +220,11 @@ namespace Dormerio.ViewModels
         private void ApplyComplete(object sender, ApplyCompleteEventArgs e)
         {
             ServiceProvider.EngineModel.Result = e.Status;
+            if (this.rootViewModel.Canceled)
+            {
+                ServiceProvider.Current.GetService<IDispatcherService>(ErrorAction.Null)?.DispatchToUI(() => ServiceProvider.Current.GetService<IDialogService>(ErrorAction.Null)?.CloseCurrentNonModal());
+            }
+
             this.rootViewModel.InstallState = e.Status >= 0 ? InstallationState.Applied : InstallationState.Failed;
         }
     }

@@ -3,11 +3,13 @@ namespace Dormerio.ViewModels
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
+    using System.IO;
     using System.Linq;
     using System.Windows.Input;
     using Dormerio.Contracts;
     using Dormerio.Enums;
     using Dormerio.Models;
+    using Dormerio.Properties;
     using Dormerio.UIFlows;
     using Microsoft.Tools.WindowsInstallerXml.UX;
 
@@ -20,7 +22,7 @@ namespace Dormerio.ViewModels
         private InstallationState installState = InstallationState.Initializing;
         private FlowStep currentStep;
         private UpgradeOption upgradeViewRadio = UpgradeOption.None;
-        private ICommand cancelCommand;
+        private ICommand cancelCommand, continueCommand, launchUrlCommand, moreHelpCommand;
 
         public RootViewModel(Action installStateChanged, string licensePath, string helpPath, string[] images, bool lightSetup)
         {
@@ -93,6 +95,32 @@ namespace Dormerio.ViewModels
         public ObservableCollection<BreadCrumbEntry> BreadCrumbs { get; } = new ObservableCollection<BreadCrumbEntry>();
 
         public ICommand CancelCommand => this.cancelCommand ??= new RelayCommand(param => this.Cancel(), param => !this.Canceled);
+
+        /// <summary>
+        /// The window's Continue: runs the step's command, else goes on to the picked sub flow, else to the next page.
+        /// </summary>
+        public ICommand ContinueCommand => this.continueCommand ??= new RelayCommand(param =>
+        {
+            if (this.CurrentStep?.ContinueCommand != null)
+            {
+                this.CurrentStep.ContinueCommand.Execute(param);
+            }
+            else if (param is FlowDescription description)
+            {
+                this.StepFlow(description);
+            }
+            else
+            {
+                this.CurrentStep = this.Flow.NavigateToDescription(this.CurrentStep, null);
+                this.UpdateBreadCrumbCurrentState();
+            }
+        });
+
+        /// <summary>Opens a web link, or a file such as HelpPath when it exists.</summary>
+        public ICommand LaunchUrlCommand => this.launchUrlCommand ??= new RelayCommand(param => ServiceProvider.IInstaller.LaunchUrl((string)param), param => param is string uri && (uri.StartsWith("http") || File.Exists(uri)));
+
+        /// <summary>Opens the online help, or the help file without an internet connection.</summary>
+        public ICommand MoreHelpCommand => this.moreHelpCommand ??= new RelayCommand(param => ServiceProvider.IInstaller.LaunchConnectedUrl(Resources.HelpForInstallationUrl, this.HelpPath));
 
         /// <summary>
         /// Chooses the flow from detection, install state and launch action, and shows its first page.
@@ -176,11 +204,32 @@ namespace Dormerio.ViewModels
 
         private void Cancel()
         {
+            var dialogService = ServiceProvider.Current.GetService<IDialogService>(ErrorAction.Null);
+            if (this.InstallState == InstallationState.Applying && dialogService != null && !this.AskCancel(dialogService))
+            {
+                return;
+            }
+
             this.Canceled = true;
             if (this.InstallState != InstallationState.Applying)
             {
                 ServiceProvider.IInstaller.Close();
             }
+        }
+
+        /// <summary>Asks whether to cancel the apply; on yes, shows the waiting message until the apply ends.</summary>
+        private bool AskCancel(IDialogService dialogService)
+        {
+            bool uninstall = ServiceProvider.EngineModel.PlannedAction == Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LaunchAction.Uninstall;
+            if (dialogService.ShowYesNoDialog(
+                    uninstall ? Resources.Dialog_Txt_CancelUninstallQuestion : Resources.Dialog_Txt_CancelInstallationQuestion,
+                    uninstall ? Resources.Dialog_Title_CancelUninstall : Resources.Dialog_Title_CancelInstallation) != System.Windows.MessageBoxResult.Yes)
+            {
+                return false;
+            }
+
+            dialogService.ShowNonModal(new Dialogs.SimpleMessage(Resources.Dialog_Txt_Canceling, uninstall ? Resources.Dialog_Title_CancelingUninstallation : Resources.Dialog_Title_CancelingInstallation));
+            return true;
         }
     }
 }
