@@ -122,6 +122,11 @@ namespace Dormerio.ViewModels
         public void InitialiseAfterDetection(object sender, DetectCompleteEventArgs e)
         {
             this.rootViewModel.DetectState = CalcDetectionState(ServiceProvider.DetectionModel, ServiceProvider.EngineModel.Command.Resume);
+            if (e.Status >= 0 && ServiceProvider.Current.GetService<FeatureViewModel>(ErrorAction.Null) != null)
+            {
+                this.InitialiseOptions();
+            }
+
             this.rootViewModel.InstallState = e.Status >= 0 ? InstallationState.Waiting : InstallationState.Failed;
             var engineModel = ServiceProvider.EngineModel;
             if (e.Status >= 0 && !engineModel.ShowUi)
@@ -129,6 +134,39 @@ namespace Dormerio.ViewModels
                 if (engineModel.Command.Action == LaunchAction.Layout) ServiceProvider.IInstaller.PlanLayout();
                 else this.PlanByOptions(engineModel.Command.Action);
             }
+        }
+
+        /// <summary>
+        /// Reads the settings file that a settings setup wrote (Key=Value and bare-key lines) from the given folder:
+        /// it chooses the upgrade option and fixes the features, the localization and the paths it names.
+        /// </summary>
+        public void ReadSettingsFile(string folder)
+        {
+            var fullName = Path.Combine(folder ?? string.Empty, "Settings.txt");
+            if (this.rootViewModel.SettingsSetup || !File.Exists(fullName))
+            {
+                return;
+            }
+
+            var content = new Dictionary<string, string>();
+            foreach (var line in File.ReadAllLines(fullName).Where(line => !string.IsNullOrWhiteSpace(line)))
+            {
+                var pair = line.Split(new[] { '=' }, 2);
+                content[pair[0].Trim()] = pair.Length > 1 ? pair[1].Trim() : string.Empty;
+            }
+
+            content.TryGetValue("Upgrade", out string upgrade);
+            this.rootViewModel.UpgradeViewRadio = upgrade == "Upgrade" ? UpgradeOption.Upgrade : upgrade == "DataCopy" ? UpgradeOption.DataCopy : UpgradeOption.NewInstallation;
+            if (this.rootViewModel.UpgradeViewRadio != UpgradeOption.NewInstallation && !ServiceProvider.PreviousDormerioViewModel.HasContent)
+            {
+                throw new InvalidOperationException(nameof(RootViewModel.UpgradeViewRadio));
+            }
+
+            var action = ServiceProvider.EngineModel.Command.Action;
+            ServiceProvider.FeatureViewModel.ReadSettings(content);
+            ServiceProvider.LocalizationViewModel.ReadSettings(content, action);
+            ServiceProvider.PathViewModel.ReadSettings(content, action);
+            this.IsSettingsFileUsed = true;
         }
 
         public static DetectionState CalcDetectionState(DetectionModel detection, ResumeType resume)
@@ -141,6 +179,34 @@ namespace Dormerio.ViewModels
             }
 
             return detection.IsInstalled ? DetectionState.Present : DetectionState.Absent;
+        }
+
+        /// <summary>
+        /// The options' starting state after detection: the country preselection, the default country and language of
+        /// the machine or the central installation, an earlier installation's options, and the installed options.
+        /// </summary>
+        private void InitialiseOptions()
+        {
+            var localization = ServiceProvider.LocalizationViewModel;
+            localization.ReadCountryPreselection();
+            if (!this.IsSettingsFileUsed && this.rootViewModel.UpgradeViewRadio == UpgradeOption.None)
+            {
+                var defaults = localization.GetDefaultCountryLanguage();
+                var country = localization.Countries.FirstOrDefault(c => string.Equals(c.Tag, defaults.Item1, StringComparison.OrdinalIgnoreCase));
+                var language = localization.Languages.FirstOrDefault(l => string.Equals(l.Tag, defaults.Item2, StringComparison.OrdinalIgnoreCase));
+                if (country != null) localization.DefaultCountry = country.Tag;
+                if (language != null) localization.DefaultLanguage = language.Tag;
+            }
+
+            localization.ApplyCountryPreselectionToStringViewModel();
+            if (ServiceProvider.PreviousDormerioViewModel.HasContent)
+            {
+                ServiceProvider.FeatureViewModel.ReadPrevious();
+                localization.ReadPrevious();
+            }
+
+            FeatureViewModel.GetDetectionSimplification(ServiceProvider.DetectionModel.DataRef.Present, (usage, code) => this.rootViewModel.InstalledOptions.Add(Tuple.Create(usage, code)));
+            this.rootViewModel.CalcInstallationOptionGroupEntries(this.rootViewModel.GetSimplificationOfFlowForNewModifyRepair(), this.rootViewModel.InstalledOptions);
         }
 
         /// <summary>Plans a plan that the multi-pass model read.</summary>

@@ -420,7 +420,7 @@ namespace Dormerio.ViewModels
     {
       // In case of Studentswebsite will not load setup.ini at all but needed informatao for country-language dependency
       string fullname = this.fullNameOfPreSelection;
-      if (fullname != null)
+      if (!string.IsNullOrEmpty(fullname))
       {
         IniDocument iniDocument = new IniDocument(fullname, IniFileType.MysqlStyle);
         IniSectionCollection iniSections = iniDocument.Sections;

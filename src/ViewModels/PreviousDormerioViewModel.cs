@@ -2,6 +2,7 @@ namespace Dormerio.ViewModels
 {
     using System.Collections.Generic;
     using System.Linq;
+    using Dormerio.Enums;
     using Dormerio.Models;
     using Dormerio.Models.PreviousDormerio;
     using Dormerio.Services.PreviousDormerio;
@@ -36,7 +37,17 @@ namespace Dormerio.ViewModels
         /// <summary>An earlier installation that no bundle installed (the licence-protected setup before the bundles).</summary>
         public bool FromWibu => this.HasContent && string.IsNullOrEmpty(this.BundleId);
 
-        public PlanModel PlanModel { get; } = new PlanModel();
+        /// <summary>
+        /// What an upgrade (which replaces the earlier bundle) or a new installation with the earlier settings (DataCopy)
+        /// takes over from the earlier installation.
+        /// </summary>
+        public PlanModel PlanModel => new PlanModel
+        {
+            IanType = ServiceProvider.RootViewModel.UpgradeViewRadio == UpgradeOption.Upgrade ? "UPD" : "NEW",
+            IanTypeUgrCopy = ServiceProvider.RootViewModel.UpgradeViewRadio == UpgradeOption.DataCopy ? 1 : 0,
+            IanPreviousDormerio = this.Active?.NewPreviousAllpanForItsAllNew(),
+            BundlePreviousDormerio = ServiceProvider.RootViewModel.UpgradeViewRadio == UpgradeOption.Upgrade ? this.BundleId : string.Empty,
+        };
 
         private ReadTracesOfAnInstallation Active => this.GetTracesOfDetectedPrevious().OrderBy(t => t.MainRelease).LastOrDefault();
 

@@ -94,6 +94,12 @@ namespace Dormerio.ViewModels
 
         public ObservableCollection<BreadCrumbEntry> BreadCrumbs { get; } = new ObservableCollection<BreadCrumbEntry>();
 
+        /// <summary>The option groups of the options page, built for the flow by CalcInstallationOptionGroupEntries.</summary>
+        public ObservableCollection<InstallationOptionGroupEntry> InstallationOptionGroups { get; } = new ObservableCollection<InstallationOptionGroupEntry>();
+
+        /// <summary>The options that detection found installed, as (usage type, code) pairs.</summary>
+        public List<Tuple<UsageType, int>> InstalledOptions { get; } = new List<Tuple<UsageType, int>>();
+
         public ICommand CancelCommand => this.cancelCommand ??= new RelayCommand(param => this.Cancel(), param => !this.Canceled);
 
         /// <summary>
@@ -134,6 +140,7 @@ namespace Dormerio.ViewModels
             this.CurrentStep = this.Flow.Initalize();
             this.GenerateBreadCrumbs(this.Flow.CurrentDescription);
             this.UpdateBreadCrumbCurrentState();
+            this.CalcInstallationOptionGroupEntries(this.GetSimplificationOfFlowForNewModifyRepair(), this.InstalledOptions);
         }
 
         /// <summary>Moves the flow on to the pages of a sub flow.</summary>
@@ -142,6 +149,7 @@ namespace Dormerio.ViewModels
             this.CurrentStep = this.Flow.NavigateToDescription(this.CurrentStep, description);
             this.GenerateBreadCrumbs(description);
             this.UpdateBreadCrumbCurrentState();
+            this.CalcInstallationOptionGroupEntries(this.GetSimplificationOfFlowForNewModifyRepair(), this.InstalledOptions);
         }
 
         public void GenerateBreadCrumbs(FlowDescription description)
@@ -171,7 +179,10 @@ namespace Dormerio.ViewModels
             return this.CurrentSubFlow == FlowDescription.Repair ? 'R' : 'M';
         }
 
-        /// <summary>Selects the options that the given (usage type, code) pairs name.</summary>
+        /// <summary>
+        /// Selects the options that the given (usage type, code) pairs name, and builds the option groups for the flow:
+        /// a repair ('R') offers only what is installed.
+        /// </summary>
         public void CalcInstallationOptionGroupEntries(char flow, List<Tuple<UsageType, int>> data)
         {
             StringViewModel.SelectCountries(StringViewModel.GetAllOfSpecificUsageType(UsageType.Country), data);
@@ -180,6 +191,21 @@ namespace Dormerio.ViewModels
             StringViewModel.SelectVendors(StringViewModel.GetAllOfSpecificUsageType(UsageType.VendorFeature), data);
             StringViewModel.SelectFormworks(StringViewModel.GetAllOfSpecificUsageType(UsageType.FormworkMevaFeature), data);
             StringViewModel.SelectFormworks(StringViewModel.GetAllOfSpecificUsageType(UsageType.FormworkPeriFeature), data);
+
+            var features = ServiceProvider.FeatureViewModel;
+            var localization = ServiceProvider.LocalizationViewModel;
+            bool repair = flow == 'R';
+            this.InstallationOptionGroups.Clear();
+            this.InstallationOptionGroups.Add(new InstallationOptionGroupEntry(Resources.Opt_Features, Resources.Opt_Features_FeatureHeadline, Resources.Opt_Features_FeatureText, repair ? StringViewModel.FilterNonInstalledGeneral(features.General, data) : features.General));
+            this.InstallationOptionGroups.Add(new InstallationOptionGroupEntry(Resources.Opt_Vendors, Resources.Opt_Vendors_FeatureHeadline, Resources.Opt_Vendors_FeatureText, repair ? StringViewModel.FilterVendors(features.Vendor, data) : features.Vendor));
+            this.InstallationOptionGroups.Add(new InstallationOptionGroupEntry(Resources.Opt_Demos, Resources.Opt_Demos_FeatureHeadline, Resources.Opt_Demos_FeatureText, features.Demos));
+            this.InstallationOptionGroups.Add(new InstallationOptionGroupEntry(Resources.Opt_Formwork, Resources.Opt_Formwork_FeatureHeadline, Resources.Opt_Formwork_FeatureText, null, new[]
+            {
+                new InstallationOptionGroupEntry(Resources.Opt_Formwork_Meva, Resources.Opt_Formwork_FeatureHeadline, Resources.Opt_Formwork_FeatureText, features.FormworkMeva),
+                new InstallationOptionGroupEntry(Resources.Opt_Formwork_Peri, Resources.Opt_Formwork_FeatureHeadline, Resources.Opt_Formwork_FeatureText, features.FormworkPeri),
+            }));
+            this.InstallationOptionGroups.Add(new InstallationOptionGroupEntry(Resources.Opt_Languages, Resources.Opt_Languages_FeatureHeadline, Resources.Opt_Languages_FeatureText, repair ? StringViewModel.FilterNonInstalledLanguages(localization.Languages, data) : localization.Languages));
+            this.InstallationOptionGroups.Add(new InstallationOptionGroupEntry(Resources.Opt_Countries, Resources.Opt_Countries_FeatureHeadline, Resources.Opt_Countries_FeatureText, repair ? StringViewModel.FilterNonInstalledCountries(localization.Countries, data) : localization.Countries));
         }
 
         public void ClearSelection()

@@ -415,6 +415,7 @@ namespace Dormerio.WindowsInstallerXml
             ServiceProvider.Current.Engage(1);
 
             var installationViewModel = ServiceProvider.Current.GetService<InstallationViewModel>(ErrorAction.Exception);
+            installationViewModel.ReadSettingsFile(sourceDirectory);
 
             // buildTag is never changed after its initialisation above, so the headline takes the
             // build name whenever the configuration is valid.
