@@ -21,6 +21,9 @@ namespace Dormerio.ViewModels
         private readonly RootViewModel rootViewModel;
         private string headline;
         private IPlanPackageAndFeatures plan;
+        private IPlanItsAllNew itsAllNew;
+        private StructuredLogForPlan planLog;
+        private HashSet<string> absentBundles;
         private IPlanNative planNative;
         private Dictionary<string, RequestState> atPresent;
         private HashSet<string> atAbsentDoPresent, atAbsentDoAbsent;
@@ -33,7 +36,7 @@ namespace Dormerio.ViewModels
             BootstrapperApplication bootstrapper = ServiceProvider.EngineModel.Bootstrapper;
             bootstrapper.PlanBegin += this.PlanBegin;
             bootstrapper.PlanPackageComplete += (s, e) => this.planNative?.PlanPackageComplete(e);
-            bootstrapper.PlanRelatedBundle += (s, e) => this.planNative?.HashPlanRelatedBundle(e);
+            bootstrapper.PlanRelatedBundle += this.PlanRelatedBundle;
             bootstrapper.PlanPackageBegin += this.PlanPackageBegin;
             bootstrapper.PlanMsiFeature += this.PlanMsiFeature;
             bootstrapper.PlanComplete += this.PlanComplete;
@@ -96,6 +99,7 @@ namespace Dormerio.ViewModels
         public ICommand TryAgainCommand => this.tryAgainCommand ??= new RelayCommand(param =>
         {
             ServiceProvider.EngineModel.Result = 0;
+            this.rootViewModel.Canceled = false;
             this.rootViewModel.InstallState = InstallationState.Waiting;
             this.rootViewModel.InitFlow();
         });
@@ -127,14 +131,29 @@ namespace Dormerio.ViewModels
                 this.InitialiseOptions();
             }
 
-            this.rootViewModel.InstallState = e.Status >= 0 ? InstallationState.Waiting : InstallationState.Failed;
             var engineModel = ServiceProvider.EngineModel;
-            if (e.Status >= 0 && !engineModel.ShowUi)
+            if (e.Status < 0)
+            {
+                engineModel.Result = e.Status;
+            }
+
+            this.rootViewModel.InstallState = e.Status >= 0 ? InstallationState.Waiting : InstallationState.Failed;
+            if (e.Status < 0)
+            {
+                ServiceProvider.IInstaller.ShutDown();
+            }
+            else if (ClosesByItself || engineModel.Command.Action == LaunchAction.Layout)
             {
                 if (engineModel.Command.Action == LaunchAction.Layout) ServiceProvider.IInstaller.PlanLayout();
                 else this.PlanByOptions(engineModel.Command.Action);
             }
         }
+
+        /// <summary>The handover file of a plan that names the program data folder (PDat), else null.</summary>
+        private string ItsAllNewFullName => this.itsAllNew?.CalcFullNameOfItsAllNew is string fullName && Path.IsPathRooted(fullName) ? fullName : null;
+
+        /// <summary>A passive or silent run plans the command's action by itself and ends when the apply ends.</summary>
+        private static bool ClosesByItself => !ServiceProvider.EngineModel.ShowUi || ServiceProvider.EngineModel.Command.Display == Display.Passive;
 
         /// <summary>
         /// Reads the settings file that a settings setup wrote (Key=Value and bare-key lines) from the given folder:
@@ -214,6 +233,7 @@ namespace Dormerio.ViewModels
         {
             this.planNative = null;
             this.plan = multiPassPlan;
+            this.itsAllNew = multiPassPlan;
             ServiceProvider.IInstaller.Plan(multiPassPlan.Launch);
         }
 
@@ -221,6 +241,7 @@ namespace Dormerio.ViewModels
         public void PlanNativeAndModify(IPlanNative native)
         {
             this.plan = null;
+            this.itsAllNew = null;
             this.planNative = native;
             ServiceProvider.IInstaller.Plan(LaunchAction.Modify);
         }
@@ -229,8 +250,21 @@ namespace Dormerio.ViewModels
         {
             this.planNative = null;
             if (action != LaunchAction.Uninstall) ServiceProvider.FeatureViewModel.CalculatePlanModel(action);
-            this.plan = action == LaunchAction.Uninstall ? null : PlanPbc.ReadPlanModel(ServiceProvider.PlanModel, Plan.ReadPlanModel(ServiceProvider.PlanModel));
+            this.itsAllNew = action == LaunchAction.Uninstall ? null : this.RefinedPlan(Plan.ReadPlanModel(ServiceProvider.PlanModel));
+            this.plan = action == LaunchAction.Uninstall ? null : PlanPbc.ReadPlanModel(ServiceProvider.PlanModel, (Plan)this.itsAllNew);
             ServiceProvider.IInstaller.Plan(action);
+        }
+
+        /// <summary>
+        /// Drops the features that the detected packages don't have, and keeps the regions without countries or
+        /// features out of absent handling, cache removal and installation.
+        /// </summary>
+        private Plan RefinedPlan(Plan options)
+        {
+            options.RemoveFeatureWithNoDetectionFromCollections(ServiceProvider.DetectionModel);
+            options.ExcludeCollectionsForWhichNoCountriesAndFeaturesAreSet();
+            options.ExcludeCollectionsForWhichNoFeaturesAreSet();
+            return options;
         }
 
         /// <summary>The plan's request states are computed once a planning run, not for each package and feature.</summary>
@@ -241,10 +275,28 @@ namespace Dormerio.ViewModels
             this.atAbsentDoPresent = this.plan?.CalculatePackageidAtAbsentDoPresent();
             this.atAbsentDoAbsent = this.plan?.CalculatePackageidAtAbsentDoAbsent();
             this.features = this.plan?.CalculateFeatures();
+            this.absentBundles = new HashSet<string>(this.plan?.RequestAbsenceForBundle() ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
+            this.planLog = new StructuredLogForPlan();
+            var engineModel = ServiceProvider.EngineModel;
+            foreach (var variable in (this.plan?.Properties ?? new Dictionary<string, string>()).Concat(this.plan?.CalculateInstallFolder() ?? new Dictionary<string, string>()))
+            {
+                engineModel.SetEngineVariable(variable.Key, variable.Value);
+            }
+        }
+
+        /// <summary>The earlier bundles that the plan removes are planned absent.</summary>
+        private void PlanRelatedBundle(object sender, PlanRelatedBundleEventArgs e)
+        {
+            this.planNative?.HashPlanRelatedBundle(e);
+            if (this.absentBundles != null && this.absentBundles.Contains(e.BundleId))
+            {
+                e.State = RequestState.Absent;
+            }
         }
 
         private void PlanPackageBegin(object sender, PlanPackageBeginEventArgs e)
         {
+            var proposed = e.State;
             if (this.planNative != null)
             {
                 this.planNative.HasPlanPackageBegin(e);
@@ -254,7 +306,10 @@ namespace Dormerio.ViewModels
                 if (this.atPresent.TryGetValue(e.PackageId, out RequestState state)) e.State = state;
                 else if (this.atAbsentDoPresent.Contains(e.PackageId)) e.State = RequestState.Present;
                 else if (this.atAbsentDoAbsent.Contains(e.PackageId)) e.State = RequestState.Absent;
+                else if (this.plan.UnusedPackageToCache) e.State = RequestState.Cache;
             }
+
+            this.planLog?.PackageBegin(e.PackageId, proposed, e.State);
         }
 
         private void PlanMsiFeature(object sender, PlanMsiFeatureEventArgs e)
@@ -265,7 +320,9 @@ namespace Dormerio.ViewModels
             }
             else if (this.plan != null && this.features.TryGetValue(e.PackageId, out HashSet<string> packageFeatures))
             {
+                var detected = e.State;
                 e.State = packageFeatures.Contains(e.FeatureId) ? FeatureState.Local : this.plan.UnusedFeatureToAbsent ? FeatureState.Absent : e.State;
+                this.planLog?.PackageMsiFeature(e.PackageId, e.FeatureId, detected, e.State);
             }
         }
 
@@ -276,7 +333,31 @@ namespace Dormerio.ViewModels
             {
                 ServiceProvider.EngineModel.Result = e.Status;
                 this.rootViewModel.InstallState = InstallationState.Failed;
+                if (ClosesByItself)
+                {
+                    ServiceProvider.IInstaller.ShutDown();
+                }
+
                 return;
+            }
+
+            var logging = ServiceProvider.ILoggingService;
+            foreach (var summary in this.planLog?.MeasurePackageSummary() ?? new SortedDictionary<string, string>())
+            {
+                logging.Log(LogLevel.Standard, $"Plan packages {summary.Key}: {summary.Value}", "#L#");
+            }
+
+            foreach (var summary in this.planLog?.MeasureFeatureSummary() ?? new SortedDictionary<string, SortedDictionary<string, string>>())
+            {
+                logging.Log(LogLevel.Standard, $"Plan features {summary.Key}: {string.Join("; ", summary.Value.Select(p => p.Key + ": " + p.Value))}", "#L#");
+            }
+
+            if (this.ItsAllNewFullName != null)
+            {
+                using (var writer = new StreamWriter(this.itsAllNew.CalcFullNameOfTemporary))
+                {
+                    this.itsAllNew.WriteItsAllNew(writer, logging);
+                }
             }
 
             this.rootViewModel.InstallState = InstallationState.Applying;
@@ -285,13 +366,43 @@ namespace Dormerio.ViewModels
 
         private void ApplyComplete(object sender, ApplyCompleteEventArgs e)
         {
-            ServiceProvider.EngineModel.Result = e.Status;
+            var engineModel = ServiceProvider.EngineModel;
+            engineModel.Result = e.Status;
+            if (e.Status >= 0 && this.ItsAllNewFullName != null)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(this.ItsAllNewFullName));
+                File.Copy(this.itsAllNew.CalcFullNameOfTemporary, this.ItsAllNewFullName, true);
+            }
+
+            this.RestartRequested = e.Restart == ApplyRestart.RestartRequired;
+            if (this.RestartRequested && engineModel.Command.Restart != Restart.Never && (ClosesByItself || this.AskRestart()))
+            {
+                e.Result = Result.Restart;
+            }
+
+            var progress = ServiceProvider.Current.GetService<ProgressViewModel>(ErrorAction.Null);
+            if (progress?.WriteToPipe == true)
+            {
+                var failure = e.Status == unchecked((int)0x80070642) ? Properties.Resources.Title_InstallationCanceled : Properties.Resources.Title_InstallationFailed;
+                progress.PipePatchInstaller.WriteLine(e.Status >= 0 ? "100" : $"ERROR:{failure} (0x{e.Status:X8})", closePipe: true);
+            }
+
             if (this.rootViewModel.Canceled)
             {
                 ServiceProvider.Current.GetService<IDispatcherService>(ErrorAction.Null)?.DispatchToUI(() => ServiceProvider.Current.GetService<IDialogService>(ErrorAction.Null)?.CloseCurrentNonModal());
             }
 
             this.rootViewModel.InstallState = e.Status >= 0 ? InstallationState.Applied : InstallationState.Failed;
+            if (ClosesByItself)
+            {
+                ServiceProvider.IInstaller.ShutDown();
+            }
+        }
+
+        /// <summary>Asks whether to restart now.</summary>
+        private bool AskRestart()
+        {
+            return ServiceProvider.Current.GetService<IDialogService>(ErrorAction.Null)?.ShowYesNoDialog(Properties.Resources.Txt_RebootNow, this.Headline) == System.Windows.MessageBoxResult.Yes;
         }
     }
 }

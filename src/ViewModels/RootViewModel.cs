@@ -41,8 +41,8 @@ namespace Dormerio.ViewModels
 
         public bool SettingsSetup { get; set; }
 
-        /// <summary>Set by the cancel command; the engine's progress callbacks then answer Cancel.</summary>
-        public bool Canceled { get; private set; }
+        /// <summary>Set by the cancel command, reset by try again; the engine's progress callbacks answer Cancel while set.</summary>
+        public bool Canceled { get; set; }
 
         public DetectionState DetectState { get; set; }
 

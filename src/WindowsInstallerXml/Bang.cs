@@ -453,7 +453,9 @@ namespace Dormerio.WindowsInstallerXml
          }
          catch (Exception exception)
          {
-            var progress = ServiceProvider.Current.GetService<ProgressViewModel>(ErrorAction.Exception);
+            // A crashed setup must not report success to whoever started it.
+            engineModel.Result = unchecked((int)0x80070643);
+            var progress = ServiceProvider.Current.GetService<ProgressViewModel>(ErrorAction.Null);
             var logging = ServiceProvider.Current.GetService<ILoggingService>(ErrorAction.Null);
             var logFile = engineModel.Engine.StringVariables["WixBundleLog"];
             var bundleName = engineModel.Engine.StringVariables["WixBundleName"];
@@ -470,7 +472,7 @@ namespace Dormerio.WindowsInstallerXml
                   MessageBox.Show(message, $"{bundleName} {bundleVersion}", MessageBoxButton.OK, MessageBoxImage.Error);
                }
 
-               if (progress.WriteToPipe)
+               if (progress?.WriteToPipe == true)
                {
                   progress.PipePatchInstaller.WriteLine($"ERROR:{message}", closePipe: true);
                }
@@ -488,7 +490,7 @@ namespace Dormerio.WindowsInstallerXml
                   MessageBox.Show($"A serious error occurred.\nFor further information see {logFile}.", $"{bundleName} {bundleVersion}");
                }
 
-               if (progress.WriteToPipe)
+               if (progress?.WriteToPipe == true)
                {
                   progress.PipePatchInstaller.WriteLine(
                      $"ERROR:A serious error occurred.\nFor further information see {logFile}",

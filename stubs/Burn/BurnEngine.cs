@@ -16,12 +16,14 @@ namespace Burn
     /// <summary>
     /// The bundle description has one entry a line:
     /// "installed true", "package Id State [Feature=State ...]", "related BundleId RelationType Version Operation",
-    /// "relatedmsi PackageId ProductCode Version Operation", "variable Name Value".
+    /// "relatedmsi PackageId ProductCode Version Operation", "variable Name Value",
+    /// "fail Detect|Plan|Apply HResult" (that phase completes with the error), "restart required" (the apply asks for a restart).
     /// </summary>
     public class BurnEngine : IBootstrapperEngine
     {
         private const int NotFound = unchecked((int)0x80070490);
         private const int MoreData = unchecked((int)0x800700EA);
+        private const int UserExit = unchecked((int)0x80070642);
         private readonly List<string[]> bundle;
         private readonly ManualResetEvent quit = new ManualResetEvent(false);
 
@@ -44,6 +46,9 @@ namespace Burn
         public LaunchAction? PlannedAction { get; private set; }
 
         public int? ExitCode { get; private set; }
+
+        /// <summary>The application's answer to the end of the apply, Result.Restart to restart.</summary>
+        public Result? ApplyCompleteResult { get; private set; }
 
         public List<string> Log { get; } = new List<string>();
 
@@ -195,7 +200,7 @@ namespace Burn
                 app.OnDetectPackageComplete(p[1], 0, Parse<PackageState>(p[2]));
             }
 
-            app.OnDetectComplete(0);
+            app.OnDetectComplete(this.Failure("Detect"));
         }
 
         private void RunPlan()
@@ -217,17 +222,31 @@ namespace Burn
                 app.OnPlanPackageComplete(p[1], 0, Parse<PackageState>(p[2]), state, ActionState.None, ActionState.None);
             }
 
-            app.OnPlanComplete(0);
+            foreach (var r in this.Entries("related"))
+            {
+                var state = RequestState.None;
+                app.OnPlanRelatedBundle(r[1], ref state);
+                lock (this.Planned) this.Planned[r[1]] = state;
+            }
+
+            app.OnPlanComplete(this.Failure("Plan"));
         }
 
         private void RunApply()
         {
             var app = this.Application;
             app.OnApplyBegin();
-            app.OnProgress(50, 50);
-            app.OnProgress(100, 100);
-            app.OnApplyComplete(0, ApplyRestart.None);
+            int status = this.Failure("Apply");
+            foreach (var percent in new[] { 50, 100 })
+            {
+                if (status == 0 && app.OnProgress(percent, percent) == Result.Cancel) status = UserExit;
+            }
+
+            var restart = this.Entries("restart").Any() ? ApplyRestart.RestartRequired : ApplyRestart.None;
+            this.ApplyCompleteResult = app.OnApplyComplete(status, restart);
         }
+
+        private int Failure(string phase) => this.Entries("fail").Where(f => f[1] == phase).Select(f => Convert.ToInt32(f[2], 16)).FirstOrDefault();
 
         private static T Parse<T>(string text) where T : struct => (T)Enum.Parse(typeof(T), text, true);
 

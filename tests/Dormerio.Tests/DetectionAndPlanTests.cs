@@ -35,7 +35,7 @@ namespace Dormerio.Tests
             public void LaunchUrl(string uri) { }
             public void LaunchConnectedUrl(string connectedUri, string fallbackUri) { }
             public void Close() { }
-            public void ShutDown() { }
+            public void ShutDown() => ServiceProvider.EngineModel.Engine.Quit(ServiceProvider.EngineModel.Result);
         }
 
         // Mono's WindowsBase lacks Dispatcher.Invoke(Action): the UI work runs on the calling thread.
@@ -47,20 +47,22 @@ namespace Dormerio.Tests
             public void SubscribeOnUiThread<TU>(object sender, TU args, Action<object, TU> action) where TU : EventArgs => action(sender, args);
         }
 
-        internal static BootstrapperApplication NewApplication(BurnEngine engine, ResumeType resume = ResumeType.None)
+        internal static BootstrapperApplication NewApplication(BurnEngine engine, ResumeType resume = ResumeType.None, LaunchAction action = LaunchAction.Install, Display display = Display.Full)
         {
             var app = new Application();
             engine.Application = app;
             var flags = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
             typeof(BootstrapperApplication).GetProperty("Engine").SetValue(app, Activator.CreateInstance(typeof(Engine), flags, null, new object[] { engine }, null));
-            typeof(BootstrapperApplication).GetProperty("Command").SetValue(app, BurnEngine.NewCommand(LaunchAction.Install, Display.Full, resume));
+            typeof(BootstrapperApplication).GetProperty("Command").SetValue(app, BurnEngine.NewCommand(action, display, resume));
             return app;
         }
 
-        internal static (BurnEngine, RootViewModel, InstallationViewModel) Start(ResumeType resume, params string[] bundle)
+        internal static (BurnEngine, RootViewModel, InstallationViewModel) Start(ResumeType resume, params string[] bundle) => Start(resume, LaunchAction.Install, Display.Full, InstallationState.Waiting, bundle);
+
+        internal static (BurnEngine, RootViewModel, InstallationViewModel) Start(ResumeType resume, LaunchAction action, Display display, InstallationState after, params string[] bundle)
         {
             var engine = new BurnEngine(bundle);
-            var app = NewApplication(engine, resume);
+            var app = NewApplication(engine, resume, action, display);
             var sp = ServiceProvider.Current;
             sp.RegisterInstance(new EngineModel(app));
             sp.RegisterInstance<ILoggingService>(new LoggingService(app));
@@ -73,7 +75,7 @@ namespace Dormerio.Tests
             sp.RegisterInstance(root);
             sp.RegisterInstance(installation);
             new DetectionService(ServiceProvider.IInstaller, app).RunDetection(IntPtr.Zero, installation.InitialiseAfterDetection);
-            Await(root, InstallationState.Waiting);
+            Await(root, after);
             return (engine, root, installation);
         }
 
