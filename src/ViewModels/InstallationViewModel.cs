@@ -399,10 +399,13 @@ namespace Dormerio.ViewModels
             }
         }
 
-        /// <summary>Asks whether to restart now.</summary>
+        /// <summary>Asks on the window's thread whether to restart now.</summary>
         private bool AskRestart()
         {
-            return ServiceProvider.Current.GetService<IDialogService>(ErrorAction.Null)?.ShowYesNoDialog(Properties.Resources.Txt_RebootNow, this.Headline) == System.Windows.MessageBoxResult.Yes;
+            var dialogService = ServiceProvider.Current.GetService<IDialogService>(ErrorAction.Null);
+            var dispatcherService = ServiceProvider.Current.GetService<IDispatcherService>(ErrorAction.Null);
+            return dialogService != null && dispatcherService != null
+                && dispatcherService.DispatchToUI(() => dialogService.ShowYesNoDialog(Properties.Resources.Txt_RebootNow, this.Headline)) == System.Windows.MessageBoxResult.Yes;
         }
     }
 }
