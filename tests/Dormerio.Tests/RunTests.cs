@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.IO.Pipes;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Burn;
 using Dormerio.Enums;
@@ -134,6 +135,35 @@ namespace Dormerio.Tests
             }
 
             ServiceProvider.Current.RegisterInstance<ProgressViewModel>(null);
+        }
+
+        [Fact]
+        public void ContinueHandsThePickedDescriptionToTheStepsCommand()
+        {
+            // The flows' steps name WPF views, which mono can't load: only a step with its own command runs here.
+            object picked = null;
+            var root = new RootViewModel(null, string.Empty, string.Empty, null, false);
+            root.CurrentStep = new FlowStep(typeof(object), null, new Microsoft.Tools.WindowsInstallerXml.UX.RelayCommand(param => picked = param));
+            root.ContinueCommand.Execute(FlowDescription.UpgradeKeep);
+            Assert.Equal(FlowDescription.UpgradeKeep, picked);
+        }
+
+        [Fact]
+        public void ClosingWithStartTickedLaunchesTheProgramInTheInstallPath()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            var marker = Path.Combine(folder, "started.txt");
+            File.WriteAllText(Path.Combine(folder, "Dormerio_12.exe"), "#!/bin/sh\necho program >> " + marker + "\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(folder, "Dormerio_12.exe")).WaitForExit();
+            var installation = DetectionAndPlanTests.Start(ResumeType.None, "installed false", "package Prg Absent").Item3;
+            ServiceProvider.Current.RegisterInstance(new PathViewModel { InstallPath = folder });
+
+            installation.StartProgramOnClose = true;
+            installation.CloseCommand.Execute(null);
+            for (int i = 0; i < 500 && !File.Exists(marker); i++) Thread.Sleep(10);
+            Assert.True(File.Exists(marker));
+            ServiceProvider.Current.RegisterInstance<PathViewModel>(null);
+            Directory.Delete(folder, true);
         }
 
         [Fact]
