@@ -372,6 +372,7 @@ namespace Dormerio.ViewModels
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(this.ItsAllNewFullName));
                 File.Copy(this.itsAllNew.CalcFullNameOfTemporary, this.ItsAllNewFullName, true);
+                File.Delete(this.itsAllNew.CalcFullNameOfTemporary);
             }
 
             this.RestartRequested = e.Restart == ApplyRestart.RestartRequired;
