@@ -109,12 +109,13 @@ namespace Dormerio.ViewModels
         /// <summary>Zips the bundle's log and the package logs that the engine wrote beside it; returns the zip, or null.</summary>
         public string ZipLogs()
         {
-            if (string.IsNullOrEmpty(this.LogFile) || !File.Exists(this.LogFile))
+            var logFile = this.LogFile;
+            if (string.IsNullOrEmpty(logFile) || !File.Exists(logFile))
             {
                 return null;
             }
 
-            var log = new FileInfo(this.LogFile);
+            var log = new FileInfo(logFile);
             var zip = ZipAndExplorer.CalculateErrorZipFullName();
             var logs = log.Directory.GetFiles(Path.GetFileNameWithoutExtension(log.Name) + "*.log").ToDictionary(file => file.Name, file => file);
             return ZipAndExplorer.ZipFile(zip, logs) ? zip : null;
@@ -249,9 +250,16 @@ namespace Dormerio.ViewModels
         private void PlanByOptions(LaunchAction action)
         {
             this.planNative = null;
-            if (action != LaunchAction.Uninstall) ServiceProvider.FeatureViewModel.CalculatePlanModel(action);
-            this.itsAllNew = action == LaunchAction.Uninstall ? null : this.RefinedPlan(Plan.ReadPlanModel(ServiceProvider.PlanModel));
-            this.plan = action == LaunchAction.Uninstall ? null : PlanPbc.ReadPlanModel(ServiceProvider.PlanModel, (Plan)this.itsAllNew);
+            this.plan = null;
+            this.itsAllNew = null;
+            if (action != LaunchAction.Uninstall)
+            {
+                ServiceProvider.FeatureViewModel.CalculatePlanModel(action);
+                var options = this.RefinedPlan(Plan.ReadPlanModel(ServiceProvider.PlanModel));
+                this.itsAllNew = options;
+                this.plan = PlanPbc.ReadPlanModel(ServiceProvider.PlanModel, options);
+            }
+
             ServiceProvider.IInstaller.Plan(action);
         }
 
@@ -368,10 +376,11 @@ namespace Dormerio.ViewModels
         {
             var engineModel = ServiceProvider.EngineModel;
             engineModel.Result = e.Status;
-            if (e.Status >= 0 && this.ItsAllNewFullName != null)
+            var itsAllNewFullName = this.ItsAllNewFullName;
+            if (e.Status >= 0 && itsAllNewFullName != null)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(this.ItsAllNewFullName));
-                File.Copy(this.itsAllNew.CalcFullNameOfTemporary, this.ItsAllNewFullName, true);
+                Directory.CreateDirectory(Path.GetDirectoryName(itsAllNewFullName));
+                File.Copy(this.itsAllNew.CalcFullNameOfTemporary, itsAllNewFullName, true);
                 File.Delete(this.itsAllNew.CalcFullNameOfTemporary);
             }
 

@@ -18,10 +18,10 @@ namespace Dormerio.ViewModels
         /// <summary>Installs this bundle over the related one.</summary>
         public ICommand InstallCommand => this.installCommand ??= new RelayCommand(param => ServiceProvider.InstallationViewModel.InstallCommand.Execute(param));
 
-        /// <summary>One entry per related package, with the installed version and/or the bundled version filled in.</summary>
         /// <summary>The installed and the bundled version of each related package, as the update page lists them.</summary>
         public List<VersionComparison> Comparison => this.BuildVersionComparison(true, true);
 
+        /// <summary>One entry per related package, with the installed version and/or the bundled version filled in.</summary>
         public List<VersionComparison> BuildVersionComparison(bool withRelated, bool withBundle)
         {
             XNamespace ns = "http://schemas.microsoft.com/wix/2010/BootstrapperApplicationData";
