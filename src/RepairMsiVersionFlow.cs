@@ -64,7 +64,7 @@ namespace Dormerio
 			this.DescriptionToSteps[FlowDescription.Uninstall] = new()
 			{
 				new FlowStep(typeof(ApplyingView), new List<InstallationState> { InstallationState.Applying }, null, ServiceProvider.Current.GetService<RootViewModel>(ErrorAction.Exception).CancelCommand),
-				new FlowStep(typeof(ResultView), new List<InstallationState> { InstallationState.Applied, InstallationState.Failed }, this.InstallationViewModel.TryAgainCommand, this.InstallationViewModel.CloseCommand),
+				new FlowStep(typeof(UninstallResultView), new List<InstallationState> { InstallationState.Applied, InstallationState.Failed }, this.InstallationViewModel.CloseCommand, this.InstallationViewModel.CloseCommand),
 			};
 
 			// Bread Crumbs Settings
