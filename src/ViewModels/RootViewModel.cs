@@ -22,6 +22,7 @@ namespace Dormerio.ViewModels
         private InstallationState installState = InstallationState.Initializing;
         private FlowStep currentStep;
         private UpgradeOption upgradeViewRadio = UpgradeOption.None;
+        private DetectionState detectState;
         private ICommand cancelCommand, continueCommand, launchUrlCommand, moreHelpCommand;
 
         public RootViewModel(Action installStateChanged, string licensePath, string helpPath, string[] images, bool lightSetup)
@@ -44,9 +45,17 @@ namespace Dormerio.ViewModels
         /// <summary>Set by the cancel command, reset by try again; the engine's progress callbacks answer Cancel while set.</summary>
         public bool Canceled { get; set; }
 
-        public DetectionState DetectState { get; set; }
+        public DetectionState DetectState
+        {
+            get => this.detectState;
+            set
+            {
+                this.detectState = value;
+                this.OnPropertyChanged(nameof(this.DetectState));
+            }
+        }
 
-        /// <summary>A change moves the flow to the page of the new state and calls back the window's owner.</summary>
+        /// <summary>A change moves the flow to the page of the new state and calls back the window's owner on the window's thread.</summary>
         public InstallationState InstallState
         {
             get => this.installState;
@@ -61,7 +70,9 @@ namespace Dormerio.ViewModels
                     this.UpdateBreadCrumbCurrentState();
                 }
 
-                this.installStateChanged?.Invoke();
+                var dispatcherService = ServiceProvider.Current.GetService<IDispatcherService>(ErrorAction.Null);
+                if (dispatcherService != null) dispatcherService.DispatchToUI(this.installStateChanged);
+                else this.installStateChanged?.Invoke();
             }
         }
 

@@ -41,7 +41,7 @@ namespace Dormerio.Tests
         // Mono's WindowsBase lacks Dispatcher.Invoke(Action): the UI work runs on the calling thread.
         private class Dispatcher : IDispatcherService
         {
-            public void DispatchToUI(Action action) => action();
+            public void DispatchToUI(Action action) => action?.Invoke();
             public TResult DispatchToUI<TResult>(Func<TResult> action) => action();
             public System.Windows.Threading.DispatcherOperation DispatchToUIAsync(Delegate method, params object[] args) => null;
             public void SubscribeOnUiThread<TU>(object sender, TU args, Action<object, TU> action) where TU : EventArgs => action(sender, args);
@@ -68,6 +68,7 @@ namespace Dormerio.Tests
             sp.RegisterInstance<ILoggingService>(new LoggingService(app));
             sp.RegisterInstance(new DetectionModel());
             sp.RegisterInstance(new LocalMachine());
+            sp.RegisterInstance(new PreviousDormerioViewModel());
             sp.RegisterInstance<IDispatcherService>(new Dispatcher());
             sp.RegisterInstance<IInstaller>(new Installer());
             var root = new RootViewModel(null, string.Empty, string.Empty, null, false);
