@@ -95,13 +95,14 @@ namespace Dormerio.ViewModels
             ServiceProvider.IInstaller.Close();
         });
 
-        /// <summary>After a failure, starts the flow again from its first page.</summary>
+        /// <summary>After a failure, starts the flow again from its first page; a layout is planned again.</summary>
         public ICommand TryAgainCommand => this.tryAgainCommand ??= new RelayCommand(param =>
         {
             ServiceProvider.EngineModel.Result = 0;
             this.rootViewModel.Canceled = false;
             this.rootViewModel.InstallState = InstallationState.Waiting;
             this.rootViewModel.InitFlow();
+            if (ServiceProvider.EngineModel.Command.Action == LaunchAction.Layout) ServiceProvider.IInstaller.PlanLayout();
         });
 
         public bool CheckForInternetConnection() => NetworkInterface.GetIsNetworkAvailable();
@@ -130,6 +131,12 @@ namespace Dormerio.ViewModels
             if (e.Status >= 0 && ServiceProvider.Current.GetService<FeatureViewModel>(ErrorAction.Null) != null)
             {
                 this.InitialiseOptions();
+            }
+
+            // Where no upgrade page will ask and no settings file chose, the run is a new installation.
+            if (e.Status >= 0 && this.rootViewModel.UpgradeViewRadio == UpgradeOption.None && (ClosesByItself || !this.rootViewModel.SettingsSetup && !ServiceProvider.PreviousDormerioViewModel.HasContent))
+            {
+                this.rootViewModel.UpgradeViewRadio = UpgradeOption.NewInstallation;
             }
 
             var engineModel = ServiceProvider.EngineModel;

@@ -116,6 +116,30 @@ namespace Dormerio.Tests
         }
 
         [Fact]
+        public void WithoutAnEarlierInstallationOrAnyPageTheRunIsANewInstallation()
+        {
+            var (engine, root, installation) = DetectionAndPlanTests.Start(ResumeType.None, "installed false", "package Prg Absent");
+            Assert.Equal(UpgradeOption.NewInstallation, root.UpgradeViewRadio);
+            var path = new PathViewModel { CentralPath = "/data/central" };
+            ServiceProvider.Current.RegisterInstance(path);
+            Assert.Equal("/data/central", path.CentralPath);
+            ServiceProvider.Current.RegisterInstance<PathViewModel>(null);
+
+            // An earlier installation is left to the upgrade page, which a passive run doesn't show.
+            var earlier = new Dormerio.Models.PreviousDormerio.ReadTracesOfAnInstallation(new System.Collections.Generic.Dictionary<string, string> { { Dormerio.Services.PreviousDormerio.ReadUpgradeH.Version, "2023" }, { Dormerio.Services.PreviousDormerio.ReadUpgradeH.BuildTag, "T" } }, false);
+            earlier.GetType().GetField("isInstalled", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(earlier, 1);
+            foreach (var display in new[] { Display.Full, Display.Passive })
+            {
+                (engine, root, installation) = DetectionAndPlanTests.Start(ResumeType.None, LaunchAction.Uninstall, display, display == Display.Full ? InstallationState.Waiting : InstallationState.Applied, "installed false", "package Prg Absent");
+                ServiceProvider.LocalMachine.AllPrevious.Add(earlier);
+                root.UpgradeViewRadio = UpgradeOption.None;
+                installation.InitialiseAfterDetection(null, new DetectCompleteEventArgs(0));
+                Assert.Equal(display == Display.Full ? UpgradeOption.None : UpgradeOption.NewInstallation, root.UpgradeViewRadio);
+                DetectionAndPlanTests.Await(root, display == Display.Full ? InstallationState.Waiting : InstallationState.Applied);
+            }
+        }
+
+        [Fact]
         public void FailedApplyEndsThePatchInstallersPipeWithTheErrorAndQuit()
         {
             var name = "dormerio-test-" + Guid.NewGuid().ToString("N");
