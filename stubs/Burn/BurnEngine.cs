@@ -5,17 +5,20 @@ namespace Burn
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
+    using System.IO;
     using System.Linq;
     using System.Reflection;
     using System.Runtime.InteropServices;
     using System.Text;
     using System.Text.RegularExpressions;
     using System.Threading;
+    using System.Xml.Linq;
     using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
     /// <summary>
     /// The bundle description has one entry a line:
-    /// "installed true", "package Id State [Feature=State ...]", "related BundleId RelationType Version Operation",
+    /// "installed true", "package Id State [{ProductCode}] [Feature=State ...]", "related BundleId RelationType Version Operation",
     /// "relatedmsi PackageId ProductCode Version Operation", "variable Name Value",
     /// "fail Detect|Plan|Apply HResult" (that phase completes with the error), "restart required" (the apply asks for a restart).
     /// </summary>
@@ -31,6 +34,8 @@ namespace Burn
         {
             this.bundle = description.Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Where(p => p.Length > 1 && !p[0].StartsWith("#")).ToList();
             foreach (var v in this.Entries("variable")) this.Variables[v[1]] = string.Join(" ", v.Skip(2));
+            // Burn's built-in variable; a machine whose locale names no language counts as English (United States).
+            if (!this.Variables.ContainsKey("UserUILanguageID")) this.Variables["UserUILanguageID"] = (CultureInfo.CurrentUICulture.LCID == CultureInfo.InvariantCulture.LCID ? 1033 : CultureInfo.CurrentUICulture.LCID).ToString();
         }
 
         public IBootstrapperApplication Application { get; set; }
@@ -55,6 +60,11 @@ namespace Burn
         /// <summary>Creates the bootstrapper application as Burn's managed host does, from the running program's .config.</summary>
         public IBootstrapperApplication Create(LaunchAction action, Display display, ResumeType resume = ResumeType.None, RelationType relation = RelationType.None)
         {
+            // Like Burn, writes the packages' properties into the application's working folder first.
+            XNamespace ns = "http://schemas.microsoft.com/wix/2010/BootstrapperApplicationData";
+            new XElement(ns + "BootstrapperApplicationData", this.Entries("package").Select(p => new XElement(ns + "WixPackageProperties",
+                new XAttribute("Package", p[1]), new XAttribute("DisplayName", p[1]), p.Skip(3).Where(f => f.StartsWith("{")).Select(f => new XAttribute("ProductCode", f)))))
+                .Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BootstrapperApplicationData.xml"));
             var command = NewCommand(action, display, resume, relation);
             return this.Application = new BootstrapperApplicationFactory().Create(this, ref command);
         }
@@ -192,7 +202,7 @@ namespace Burn
                     app.OnDetectRelatedMsiPackage(p[1], r[2], true, Pack(r[3]), Parse<RelatedOperation>(r[4]));
                 }
 
-                foreach (var f in p.Skip(3).Select(f => f.Split('=')))
+                foreach (var f in p.Skip(3).Where(f => f.Contains("=")).Select(f => f.Split('=')))
                 {
                     app.OnDetectMsiFeature(p[1], f[0], Parse<FeatureState>(f[1]));
                 }
@@ -211,7 +221,7 @@ namespace Burn
             {
                 var state = RequestState.None;
                 app.OnPlanPackageBegin(p[1], ref state);
-                foreach (var f in p.Skip(3).Select(f => f.Split('=')))
+                foreach (var f in p.Skip(3).Where(f => f.Contains("=")).Select(f => f.Split('=')))
                 {
                     var feature = Parse<FeatureState>(f[1]);
                     app.OnPlanMsiFeature(p[1], f[0], ref feature);
