@@ -202,7 +202,7 @@ namespace Burn
                     app.OnDetectRelatedMsiPackage(p[1], r[2], true, Pack(r[3]), Parse<RelatedOperation>(r[4]));
                 }
 
-                foreach (var f in p.Skip(3).Where(f => f.Contains("=")).Select(f => f.Split('=')))
+                foreach (var f in Features(p))
                 {
                     app.OnDetectMsiFeature(p[1], f[0], Parse<FeatureState>(f[1]));
                 }
@@ -221,7 +221,7 @@ namespace Burn
             {
                 var state = RequestState.None;
                 app.OnPlanPackageBegin(p[1], ref state);
-                foreach (var f in p.Skip(3).Where(f => f.Contains("=")).Select(f => f.Split('=')))
+                foreach (var f in Features(p))
                 {
                     var feature = Parse<FeatureState>(f[1]);
                     app.OnPlanMsiFeature(p[1], f[0], ref feature);
@@ -255,6 +255,9 @@ namespace Burn
             var restart = this.Entries("restart").Any() ? ApplyRestart.RestartRequired : ApplyRestart.None;
             this.ApplyCompleteResult = app.OnApplyComplete(status, restart);
         }
+
+        /// <summary>A package line's Feature=State tokens, past its state and its product code.</summary>
+        private static IEnumerable<string[]> Features(string[] package) => package.Skip(3).Where(f => f.Contains("=")).Select(f => f.Split('='));
 
         private int Failure(string phase) => this.Entries("fail").Where(f => f[1] == phase).Select(f => Convert.ToInt32(f[2], 16)).FirstOrDefault();
 
