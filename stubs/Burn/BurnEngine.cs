@@ -18,7 +18,7 @@ namespace Burn
 
     /// <summary>
     /// The bundle description has one entry a line:
-    /// "installed true", "package Id State [{ProductCode}] [Feature=State ...]", "related BundleId RelationType Version Operation",
+    /// "installed true", "package Id State [Version] [{ProductCode}] [Feature=State ...]", "related BundleId RelationType Version Operation",
     /// "relatedmsi PackageId ProductCode Version Operation", "variable Name Value",
     /// "fail Detect|Plan|Apply HResult" (that phase completes with the error), "restart required" (the apply asks for a restart).
     /// </summary>
@@ -63,7 +63,8 @@ namespace Burn
             // Like Burn, writes the packages' properties into the application's working folder first.
             XNamespace ns = "http://schemas.microsoft.com/wix/2010/BootstrapperApplicationData";
             new XElement(ns + "BootstrapperApplicationData", this.Entries("package").Select(p => new XElement(ns + "WixPackageProperties",
-                new XAttribute("Package", p[1]), new XAttribute("DisplayName", p[1]), p.Skip(3).Where(f => f.StartsWith("{")).Select(f => new XAttribute("ProductCode", f)))))
+                new XAttribute("Package", p[1]), new XAttribute("DisplayName", p[1]), p.Skip(3).Where(f => f.StartsWith("{")).Select(f => new XAttribute("ProductCode", f)),
+                p.Skip(3).Where(f => Regex.IsMatch(f, @"^\d+(\.\d+)+$")).Select(f => new XAttribute("Version", f)))))
                 .Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BootstrapperApplicationData.xml"));
             var command = NewCommand(action, display, resume, relation);
             return this.Application = new BootstrapperApplicationFactory().Create(this, ref command);
