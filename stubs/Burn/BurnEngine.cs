@@ -257,7 +257,7 @@ namespace Burn
             this.ApplyCompleteResult = app.OnApplyComplete(status, restart);
         }
 
-        /// <summary>A package line's Feature=State tokens, past its state and its product code.</summary>
+        /// <summary>A package line's Feature=State tokens, past its state, version and product code.</summary>
         private static IEnumerable<string[]> Features(string[] package) => package.Skip(3).Where(f => f.Contains("=")).Select(f => f.Split('='));
 
         private int Failure(string phase) => this.Entries("fail").Where(f => f[1] == phase).Select(f => Convert.ToInt32(f[2], 16)).FirstOrDefault();
