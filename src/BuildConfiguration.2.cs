@@ -165,7 +165,7 @@ namespace Dormerio
                                     foreach (string split in splits)
                                     {
                                         // Mind the null string
-                                        if (split != "@")
+                                        if (split.Trim() != "@")
                                         {
                                             nugget.splits.Add(split.Trim());
                                         }

@@ -36,7 +36,7 @@ namespace GlobalIncludes__ObvoNia_UtilityLanguage
             get
                 {
                 // These are not all ISO 639-1 codes. "us" at index 14 and "kr" at index 30 are
-                // values the tables depend on, and index 14 pairs with "usa" and LCID 2057.
+                // values the tables depend on, and index 14 pairs with "usa" and LCID 1033.
                 return new string[]
                     {
                     _T("de"), _T("en"), _T("it"), _T("fr"), _T("es"), _T("nl"), _T("hu"), _T("cs"), _T("sk"), _T("ru"), _T("ro"), _T("pl"), _T("da"), _T("tr"), _T("us"), _T("bg"), _T("hr"), _T("el"), _T("sr"), _T("mk"), _T("pt"), _T("lt"), _T("lv"), _T("et"), _T("uk"), _T("sl"), _T("sv"), _T("fi"), _T("no"), _T("zh"), _T("kr"), _T("ja"), _T("vi")
@@ -57,8 +57,8 @@ namespace GlobalIncludes__ObvoNia_UtilityLanguage
                 // see https://docs.microsoft.com/de-de/openspecs/office_standards/ms-oe376/6c085406-a698-4e12-9d4d-c3b0ee3dbc4a/
                 return new int[]
                     {
-                    // Deutsch 1031, Englisch 1033, Italienisch 1040, Französisch 1036, Spanisch 1034, Holländisch 1043, Ungarisch 1038, Tschechisch 1029, Slowakisch 1051, Russisch 1049, Rumänisch 1048, polnisch 1045, dänisch Dänisch 1030, türkisch Türkisch 1055, us-Englisch 2057, bulgarisch 1026, Kroatisch 1050, Griechisch 1032, Serbisch 2074, mazedonisch 1071, Portugiesisch 2070, litauisch 1063, lettisch 1062, estnisch 1061, ukrainisch 1058, slowenisch 1060, schwedisch 1053, finnisch 1035, norwegisch 1044, Chinesisch 2052, Koreanisch 1042, Japanesisch 1041, vietnamesisch 1066
-                    1031, 1033, 1040, 1036, 1034, 1043, 1038, 1029, 1051, 1049, 1048, 1045, 1030, 1055, 2057, 1026, 1050, 1032, 2074, 1071, 2070, 1063, 1062, 1061, 1058, 1060, 1053, 1035, 1044, 2052, 1042, 1041, 1066
+                    // Deutsch 1031, Englisch 2057, Italienisch 1040, Französisch 1036, Spanisch 1034, Holländisch 1043, Ungarisch 1038, Tschechisch 1029, Slowakisch 1051, Russisch 1049, Rumänisch 1048, polnisch 1045, dänisch Dänisch 1030, türkisch Türkisch 1055, us-Englisch 1033, bulgarisch 1026, Kroatisch 1050, Griechisch 1032, Serbisch 2074, mazedonisch 1071, Portugiesisch 2070, litauisch 1063, lettisch 1062, estnisch 1061, ukrainisch 1058, slowenisch 1060, schwedisch 1053, finnisch 1035, norwegisch 1044, Chinesisch 2052, Koreanisch 1042, Japanesisch 1041, vietnamesisch 1066
+                    1031, 2057, 1040, 1036, 1034, 1043, 1038, 1029, 1051, 1049, 1048, 1045, 1030, 1055, 1033, 1026, 1050, 1032, 2074, 1071, 2070, 1063, 1062, 1061, 1058, 1060, 1053, 1035, 1044, 2052, 1042, 1041, 1066
                     };
                 }
             } // Format_Lcid

@@ -347,8 +347,7 @@ namespace Dormerio.Models
             WixBundleUpgrade = null;
             WixBundleDetect.Clear();
             sysTestResult = 0;
-            // AllProductInstallation is not cleared here, so install locations read earlier stay
-            // in place across a Reset.
+            AllProductInstallation.Clear();
             LocalizationInformations = null;
         }
 

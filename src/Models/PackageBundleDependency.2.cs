@@ -424,10 +424,10 @@ namespace Dormerio.Models
             {
                 try
                 {
-                    RegistryKey key = this.depsKey.OpenSubKey(packageId);
+                    using RegistryKey key = this.depsKey.OpenSubKey(packageId);
                     if (key != null)
                     {
-                        RegistryKey dependents = key.OpenSubKey("Dependents");
+                        using RegistryKey dependents = key.OpenSubKey("Dependents");
                         if (dependents != null)
                         {
                             string[] bundleKeys = dependents.GetSubKeyNames();
@@ -469,6 +469,8 @@ namespace Dormerio.Models
         /// </summary>
         public void CloseReadBundleByPackageId()
         {
+            this.depsKey?.Dispose();
+            this.arpKey?.Dispose();
             this.depsKey = null;
             this.arpKey = null;
         }

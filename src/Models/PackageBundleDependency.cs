@@ -439,10 +439,10 @@ namespace Dormerio.Models
             {
                 try
                 {
-                    var keyProvider = this.depsKey.OpenSubKey(providerKey);
+                    using var keyProvider = this.depsKey.OpenSubKey(providerKey);
                     if (keyProvider != null)
                     {
-                        var keyDependents = keyProvider.OpenSubKey("Dependents");
+                        using var keyDependents = keyProvider.OpenSubKey("Dependents");
                         if (keyDependents != null)
                         {
                             // Each subkey name under Dependents is the id of a bundle that
@@ -482,12 +482,14 @@ namespace Dormerio.Models
         }
 
         /// <summary>
-        /// Drops the registry key references so no further registry data is read; the gathered
+        /// Closes the registry keys so no further registry data is read; the gathered
         /// dictionaries stay intact. After this, GetBatchForRemovalOfPkdArpBpcIfExists on the same
         /// instance finds no registry entries to delete.
         /// </summary>
         public void CloseReadBundleByPackageId()
         {
+            this.depsKey?.Dispose();
+            this.arpKey?.Dispose();
             this.depsKey = null;
             this.arpKey = null;
         }
@@ -722,7 +724,7 @@ namespace Dormerio.Models
         {
             try
             {
-                var registry = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Classes\Installer\Dependencies\" + dependency + "\\Dependents\\" + dependent);
+                using var registry = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Classes\Installer\Dependencies\" + dependency + "\\Dependents\\" + dependent);
                 return GetRegistryKeyCreationTime(registry);
             }
             catch { return null; }

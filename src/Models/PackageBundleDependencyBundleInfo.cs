@@ -111,7 +111,7 @@ namespace Dormerio.Models
             // BundleCachePath without a null check.
             this.cachePath = string.Empty;
 
-            RegistryKey key = arpKey?.OpenSubKey(this.bundleId);
+            using RegistryKey key = arpKey?.OpenSubKey(this.bundleId);
             if (key != null)
             {
                 this.keyExist = true;

@@ -153,17 +153,17 @@ namespace Dormerio.Models
                 if (this.productInstallations.TryGetValue(product.Key, out LocalMachine.PartofProductInstallation productInstallation))
                 {
                     items.Add($"rem Package {product.Value}");
-                    // Only the msiexec line can be commented out; the rmdir and reg delete lines
-                    // follow their own rules.
+                    // With the Commented option every command line, msiexec, rmdir and reg delete,
+                    // is commented out.
                     items.Add($"{commented}start /wait msiexec /x {product.Key} /passive");
                     // rmdir is active only for sources inside a Package Cache folder; any other
                     // location is written only as a remark.
-                    items.Add((productInstallation.InstallSource.IndexOf("Package Cache", System.StringComparison.OrdinalIgnoreCase) >= 0) ? $"rmdir /s /q \"{productInstallation.InstallSource}\"" : $"rem rmdir /s /q \"{productInstallation.InstallSource}\"");
+                    items.Add((productInstallation.InstallSource.IndexOf("Package Cache", System.StringComparison.OrdinalIgnoreCase) >= 0) ? $"{commented}rmdir /s /q \"{productInstallation.InstallSource}\"" : $"rem rmdir /s /q \"{productInstallation.InstallSource}\"");
                     if (this.dependencies.TryGetValue(product.Key, out HashSet<PackageBundleDependencyBundleInfo> bundleInfos))
                     {
                         if (bundleInfos.Any(p => p.BundleId == this.ownBuildId))
                         {
-                            items.Add($@"reg delete HKEY_CLASSES_ROOT\Installer\Dependencies\{product.Key}\Dependents\{this.ownBuildId} /f");
+                            items.Add($@"{commented}reg delete HKEY_CLASSES_ROOT\Installer\Dependencies\{product.Key}\Dependents\{this.ownBuildId} /f");
                         }
 
                         if (bundleInfos.Any(p => p.BundleId != this.ownBuildId))

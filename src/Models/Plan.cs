@@ -890,7 +890,7 @@ namespace Dormerio.Models
         {
             foreach (var current in this.Collection)
             {
-                if (this.IsRegionInTrait(current.Key, trait))
+                if (current.Key != DetectionModel.SkipMagic0 && current.Key != DetectionModel.SkipMagic1 && this.IsRegionInTrait(current.Key, trait))
                 {
                     // Every removing state clears AtAbsent; only Present keeps the region
                     // in absent handling. Any other state leaves the region unchanged.
@@ -958,10 +958,8 @@ namespace Dormerio.Models
                 if (current.StartsWith(token, StringComparison.InvariantCultureIgnoreCase))
                 {
                     var objectName = current.Substring(token.Length);
-                    // When the key is already present this branch calls Add, which throws
-                    // ArgumentException on the duplicate; only new keys take the indexer path
-                    // below, so the same "Path*" name can be read only once per Plan.
-                    if (this.RootPath.ContainsKey(objectName))
+                    // A new key is added; a key already present has its path replaced.
+                    if (!this.RootPath.ContainsKey(objectName))
                     {
                         this.RootPath.Add(objectName, keyValue[current]);
                     }

@@ -338,6 +338,7 @@ namespace Dormerio.Models
             IanType = MergeString(this.IanType, that.IanType, nameof(IanType));
             IanPreparingNetId = MergeString(this.IanPreparingNetId, that.IanPreparingNetId, nameof(IanPreparingNetId));
             IanTypeUgrCopy = MergeInt(this.IanTypeUgrCopy, that.IanTypeUgrCopy, nameof(IanTypeUgrCopy));
+            IanPreparingBeta = MergeInt(this.IanPreparingBeta, that.IanPreparingBeta, nameof(IanPreparingBeta));
             IanPreviousDormerio = MergeDictionary(this.IanPreviousDormerio, that.IanPreviousDormerio, nameof(IanPreviousDormerio));
             PathEtcMsi = MergeString(this.PathEtcMsi, that.PathEtcMsi, nameof(PathEtcMsi));
             PathStdMsi = MergeString(this.PathStdMsi, that.PathStdMsi, nameof(PathStdMsi));

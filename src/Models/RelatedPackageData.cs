@@ -26,7 +26,7 @@ namespace Dormerio.Models
             this.Name = info.GetString("Name");
             this.ProductCode = info.GetString("ProductCode");
             string version = info.GetString("Version");
-            this.Version = System.Version.Parse(version);
+            this.Version = version == null ? null : System.Version.Parse(version);
             string op = info.GetString("Operation");
             this.Operation = (RelatedOperation)Enum.Parse(typeof(RelatedOperation), op);
         }
@@ -40,14 +40,13 @@ namespace Dormerio.Models
         public RelatedOperation Operation { get; set; }
 
         /// <summary>
-        /// A null Version throws here, so an instance built without event arguments cannot be
-        /// serialized.
+        /// A null Version is written as null and read back as null.
         /// </summary>
         public void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             info.AddValue("Name", this.Name);
             info.AddValue("ProductCode", this.ProductCode);
-            info.AddValue("Version", this.Version.ToString());
+            info.AddValue("Version", this.Version?.ToString());
             info.AddValue("Operation", this.Operation.ToString());
         }
     }

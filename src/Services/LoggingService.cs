@@ -142,9 +142,8 @@ namespace Dormerio.Services
 				}
 			}
 
-			// The "V#C#" marker already has '#' as its second character, but this overload still
-			// adds the level letter, which gives "VV#C#".
-			Log(LogLevel.Verbose, stringBuilder.ToString(), "V#C#");
+			// This overload adds the level letter, which gives "V#C#".
+			Log(LogLevel.Verbose, stringBuilder.ToString(), "#C#");
 		}
 
 		#region Logging Events

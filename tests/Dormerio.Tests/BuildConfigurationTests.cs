@@ -34,7 +34,7 @@ namespace Dormerio.Tests
             var tag = "T" + Guid.NewGuid().ToString("N");
             Write(tag, "WibuVersion=7");
             var tweak = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), tag + ".21.buildConfiguration.txt");
-            File.WriteAllLines(tweak, new[] { "Name=Tweaked", "ContentNugget_Prg_ContentRegion=Prg_ContentRegion=std" });
+            File.WriteAllLines(tweak, new[] { "Name=Tweaked", "ContentNugget_Prg_ContentRegion=Prg_ContentRegion=std", "ContentNugget_Prg_Splits=Prg_Splits=64, @" });
             try
             {
                 var configuration = new DormerioServices().Configuration;
@@ -44,7 +44,7 @@ namespace Dormerio.Tests
                 Assert.Equal(1031, configuration.ForceUiCulture);
                 var nugget = ContentNugget.Read(configuration).Single();
                 Assert.Equal("std", nugget.ContentRegion);
-                Assert.Equal(new[] { "stdDE", "stdAT", "std64DE", "std64AT" }, nugget.PackageId);
+                Assert.Equal(new[] { "std64DE", "std64AT", "stdDE", "stdAT" }, nugget.PackageId);
                 Assert.Equal(OverwriteMode.Always, nugget.Overwrite);
                 Assert.True(nugget.LocalOrParallelPrg);
             }

@@ -104,7 +104,7 @@ namespace Dormerio.Tests
             Await(root, InstallationState.Applied);
             Assert.Equal(LaunchAction.Uninstall, engine.PlannedAction);
             Assert.Equal(0, ServiceProvider.EngineModel.Result);
-            Assert.Contains(engine.Log, line => line.Contains("PlanBeginEventArgs"));
+            Assert.Contains(engine.Log, line => line.StartsWith("V#C#PlanBegin PlanBeginEventArgs"));
         }
 
         [Fact]
@@ -143,6 +143,12 @@ namespace Dormerio.Tests
             var comparison = Assert.Single(new VersionViewModel().BuildVersionComparison(true, true));
             Assert.True(comparison.IsDowngrade());
             Assert.Equal(("Program", "22.0", "21.0.0.0"), (comparison.DisplayName, comparison.Related, comparison.Bundle));
+
+            var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+            var stream = new System.IO.MemoryStream();
+            formatter.Serialize(stream, new RelatedPackageData { Name = "Prg" });
+            stream.Position = 0;
+            Assert.Null(((RelatedPackageData)formatter.Deserialize(stream)).Version);
         }
     
         [Fact]

@@ -25,6 +25,8 @@ namespace Dormerio.Tests
             Assert.False(LocalizationViewModel.CheckCountry3("AT"));
             Assert.Equal(1031, LocalizationViewModel.GetLcidForLanguage("DEU"));
             Assert.Equal(1033, LocalizationViewModel.GetLcidForLanguage("xyz"));
+            Assert.Equal(1033, LocalizationViewModel.GetLcidForLanguage("USA"));
+            Assert.Equal(2057, LocalizationViewModel.GetLcidForLanguage("eng"));
             Assert.Equal("ENG", LocalizationViewModel.String3FromInt(LocalizationViewModel.String3ToInt("ENG")));
 
             Assert.Equal(Languages.Format_3Letter.Length, ModIdDb.GetDisplayNameOfLanguages(new BitArray(Languages.Format_3Letter.Length, true)).Count());

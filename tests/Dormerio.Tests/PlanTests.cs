@@ -60,6 +60,13 @@ namespace Dormerio.Tests
             model.InsRepMod = LaunchAction.Modify;
             model.Uninstall = Uninstall.LocalOrParallelPrg;
             Assert.Equal(RequestState.Absent, plan.CalculatePackageidAtPresent()["prgDE"]);
+
+            model.Prq.Add("NetFx");
+            var withPrerequisites = Plan.ReadPlanModel(model);
+            withPrerequisites.ApplyRequestToRegion(RegionTraits.AlwaysLocal, RequestState.Absent);
+            Assert.Equal(RequestState.None, withPrerequisites.Collection[DetectionModel.SkipMagic0].AtPresent);
+            model.Merge(new PlanModel { IanPreparingBeta = 1 });
+            Assert.Equal(1, model.IanPreparingBeta);
         }
 
         [Fact]

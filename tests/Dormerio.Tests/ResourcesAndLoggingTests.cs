@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using Dormerio.Helper.PrettyException;
 using Dormerio.Properties;
 using Dormerio.Services;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
@@ -29,6 +31,11 @@ namespace Dormerio.Tests
             }
 
             Assert.Equal("#L#Error" + text + Environment.NewLine, output.ToString());
+
+            var chain = new AggregateException(new Exception("a", new Exception("b", new Exception("c"))), new Exception("d"));
+            Assert.Equal(new[] { "0 " + chain.Message, "1 d", "1 a", "2 b", "3 c" },
+                chain.GetInnerExceptions().Select(e => e.Item2 + " " + e.Item1.Message));
+            Assert.Equal(new[] { "d", "a", "b", "c" }, chain.GetInnerExceptions(false).Select(e => e.Item1.Message));
         }
     }
 }

@@ -19,7 +19,7 @@ namespace Dormerio.Helper.PrettyException
         /// <summary>
         /// Yields the exception and its nested exceptions, each paired with a depth. Because this
         /// is an iterator, the null check runs on first enumeration, not at the call. With
-        /// includeCurrent false the sequence is empty.
+        /// includeCurrent false the exception itself is left out.
         /// </summary>
         public static IEnumerable<Tuple<Exception, int>> GetInnerExceptions(this Exception exception, bool includeCurrent = true)
         {
@@ -31,28 +31,27 @@ namespace Dormerio.Helper.PrettyException
             Stack<Tuple<Exception, int>> exceptionStack = new Stack<Tuple<Exception, int>>();
             int depth = 0;
 
-            if (includeCurrent) { exceptionStack.Push(Tuple.Create(exception, depth)); }
+            exceptionStack.Push(Tuple.Create(exception, depth));
 
             while (exceptionStack.Any())
             {
                 // A stack is used, so the inner exceptions of an AggregateException come out in
                 // reverse order. A parent is always yielded before its descendants.
                 Tuple<Exception, int> current = exceptionStack.Pop();
-                yield return current;
+                if (includeCurrent || current.Item1 != exception) { yield return current; }
 
                 if (current.Item1 is AggregateException e)
                 {
-                    depth++;
+                    depth = current.Item2 + 1;
                     foreach (Exception innerException in e.InnerExceptions)
                     {
-                        exceptionStack.Push(Tuple.Create(innerException, depth + 1));
+                        exceptionStack.Push(Tuple.Create(innerException, depth));
                     }
                 }
                 else if (current.Item1.InnerException != null)
                 {
-                    depth++;
+                    depth = current.Item2 + 1;
                     exceptionStack.Push(Tuple.Create(current.Item1.InnerException, depth));
-                    depth--;
                 }
             }
         }
@@ -108,9 +107,10 @@ namespace Dormerio.Helper.PrettyException
                 "???"
             }.First(p => !string.IsNullOrEmpty(p));
 
-            // Only the first matching modifier is kept. Abstract methods are also virtual, so they
-            // show "abstract". If nothing matches, the result is null and appends nothing.
-            string virtualOverride = new[] { method.IsAbstract ? " abstract" : string.Empty, method.IsVirtual ? " virtual" : string.Empty, method.GetBaseDefinition() != method ? " override" : string.Empty }.FirstOrDefault(p => !string.IsNullOrEmpty(p));
+            // Only the first matching modifier is kept. Abstract methods and overrides are also
+            // virtual, so they show "abstract" or "override". If nothing matches, the result is
+            // null and appends nothing.
+            string virtualOverride = new[] { method.IsAbstract ? " abstract" : string.Empty, method.GetBaseDefinition() != method ? " override" : string.Empty, method.IsVirtual ? " virtual" : string.Empty }.FirstOrDefault(p => !string.IsNullOrEmpty(p));
 
             // For example, "Ns.Foo { public static int Add(int a, int b) { ... } } ".
             string result = new StringBuilder()
@@ -160,12 +160,12 @@ namespace Dormerio.Helper.PrettyException
 
         /// <summary>
         /// Uses the C# code generator, so keywords and generic syntax appear, such as "int" or
-        /// "System.Collections.Generic.List&lt;string&gt;". A new provider is created on every
-        /// call.
+        /// "System.Collections.Generic.List&lt;string&gt;". A new provider is created and disposed
+        /// on every call.
         /// </summary>
         public static string ToShortString(this Type type)
         {
-            var csharpCodeProvider = CodeDomProvider.CreateProvider("C#");
+            using var csharpCodeProvider = CodeDomProvider.CreateProvider("C#");
             var typeReferenceExpression = new CodeTypeReferenceExpression(type);
 
             using (var writer = new StringWriter())

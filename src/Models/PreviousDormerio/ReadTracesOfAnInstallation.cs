@@ -231,14 +231,14 @@ namespace Dormerio.Models.PreviousDormerio
             if (commonDir.Exists)
             {
                 // The pattern "Etc*" also matches the plain Etc folder, and the length and prefix
-                // test below keeps only names like "Etc.DE", which are 7 characters long.
+                // test below keeps only names like "Etc.DEU", which are 7 characters long.
                 var countryDirectories = commonDir.GetDirectories("Etc*");
                 var returnValue = new List<string>();
                 foreach (var countryDirectorie in countryDirectories)
                 {
                     if (countryDirectorie.Name.Length == 7 && countryDirectorie.Name.StartsWith("Etc."))
-                    { // Etc.DE
-                        returnValue.Add(countryDirectorie.Name.Substring(4)); // without Etc. => DE
+                    { // Etc.DEU
+                        returnValue.Add(countryDirectorie.Name.Substring(4)); // without Etc. => DEU
                     }
                 }
 
