@@ -185,7 +185,7 @@ namespace Dormerio
 					Debugger.Break();
 				}
 
-				if (this.CurentBreadCrumb(currentStep).DisableOtherBreadCrumbs)
+				if (this.CurentBreadCrumb(currentStep)?.DisableOtherBreadCrumbs == true)
 				{
 					// Deny navigiation of workflow is configured to do so.
 					return false;

@@ -88,14 +88,13 @@ namespace Dormerio
                 {
                     using (var client = new WebClient())
                     {
-                        // Also runs when the download fails or is cancelled. The File.Exists check
-                        // then may find an older layout-latest.json from an earlier run and load
-                        // that one.
+                        // Also runs when the download fails or is cancelled; then an older
+                        // layout-latest.json from an earlier run is not loaded.
                         client.DownloadFileCompleted += (o, e) => {
-                            LoggingService?.Log(LogLevel.Verbose, uriToDownload + " downloaded.", "#L#");
+                            LoggingService?.Log(LogLevel.Verbose, uriToDownload + (e.Error == null && !e.Cancelled ? " downloaded." : " not downloaded."), "#L#");
                             try
                             {
-                                if (File.Exists(destinationPath))
+                                if (e.Error == null && !e.Cancelled && File.Exists(destinationPath))
                                 {
                                     var jsonContent = File.ReadAllText(destinationPath);
                                     LayoutConfiguration = JsonConvert.DeserializeObject<LayoutConfiguration>(jsonContent);

@@ -103,7 +103,7 @@ namespace Dormerio
 			// We're resuming a modify flow after a restart.
 			options = new List<FlowStep>
 			{
-				new FlowStep(typeof(OptionsView), new List<InstallationState> { InstallationState.Waiting }, this.InstallationViewModel.UninstallCommand, this.InstallationViewModel.CloseCommand),
+				new FlowStep(typeof(OptionsView), new List<InstallationState> { InstallationState.Waiting }, this.InstallationViewModel.ModifyCommand, this.InstallationViewModel.CloseCommand),
 				new FlowStep(typeof(ApplyingView), new List<InstallationState> { InstallationState.Applying, InstallationState.Waiting}, null, ServiceProvider.Current.GetService<RootViewModel>(ErrorAction.Exception).CancelCommand),
 				new FlowStep(typeof(ResultView), new List<InstallationState> { InstallationState.Applied, InstallationState.Failed }, this.InstallationViewModel.TryAgainCommand, this.InstallationViewModel.CloseCommand),
 			};

@@ -50,7 +50,7 @@ namespace Dormerio.Converter
                 case FlowDescription.UpgradeKeep:
                     return this.UpgradeKeepEnabled;
                 case FlowDescription.Layout:
-                    return this.UpgradeKeepEnabled;
+                    return this.LayoutEnabled;
                 case FlowDescription.SettingsSetup:
                     return this.SettingsSetupEnabled;
                 default:

@@ -49,7 +49,7 @@ namespace Dormerio.Converter
                 case FlowDescription.UpgradeKeep:
                     return UpgradeKeepIndex;
                 case FlowDescription.Layout:
-                    return UpgradeKeepIndex;
+                    return LayoutIndex;
                 default:
                     break;
             }

@@ -42,7 +42,8 @@ namespace Dormerio.Dialogs
 				if (fis.Length > 0)
 				{
 					// Blocks the calling thread in a Windows Forms message loop until the form
-					// closes.
+					// closes; closing it from the title bar leaves no selection.
+					selection = null;
 					System.Windows.Forms.Application.Run(new FileSelectBox(fis));
 					if (selection != null)
 					{

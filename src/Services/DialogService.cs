@@ -113,22 +113,26 @@ namespace Dormerio.Services
 			try
 			{
 				IsShowingDialog = true;
-				// The dialog is created on the calling thread but may be shown through the owner's
-				// dispatcher. A WPF window can only be used on the thread that created it.
-				var dialog = new YesNoDialog();
-				dialog.Owner = Owner;
+				// The dialog is created, given its owner and shown on the owner's thread, because a
+				// WPF window can only be used on the thread that created it.
+				Func<MessageBoxResult> show = () =>
+				{
+					var dialog = new YesNoDialog();
+					dialog.Owner = Owner;
+					return dialog.Show(message, caption);
+				};
 				if (Owner == null)
 				{
-					return dialog.Show(message, caption);
+					return show();
 				}
 				var dispatcher = Owner.Dispatcher;
 				if (dispatcher.CheckAccess())
 				{
-					return dialog.Show(message, caption);
+					return show();
 				}
 				else
 				{
-					return dispatcher.Invoke(() => dialog.Show(message, caption));
+					return dispatcher.Invoke(show);
 				}
 			}
 			finally
@@ -142,20 +146,24 @@ namespace Dormerio.Services
 			try
 			{
 				IsShowingDialog = true;
-				var dialog = new CheckYesNoDialog();
-				dialog.Owner = Owner;
+				Func<MessageBoxResult> show = () =>
+				{
+					var dialog = new CheckYesNoDialog();
+					dialog.Owner = Owner;
+					return dialog.Show(message, caption, check, update);
+				};
 				if (Owner == null)
 				{
-					return dialog.Show(message, caption, check, update);
+					return show();
 				}
 				var dispatcher = Owner.Dispatcher;
 				if (dispatcher.CheckAccess())
 				{
-					return dialog.Show(message, caption, check, update);
+					return show();
 				}
 				else
 				{
-					return dispatcher.Invoke(() => dialog.Show(message, caption, check, update));
+					return dispatcher.Invoke(show);
 				}
 			}
 			finally
@@ -173,9 +181,6 @@ namespace Dormerio.Services
 		{
 			IsShowingDialog = true;
 			nonModal = w;
-			// The Owner is assigned on the calling thread, before any switch to the owner's
-			// dispatcher.
-			nonModal.Owner = Owner;
 			if (Owner == null)
 			{
 				nonModal.WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -183,15 +188,21 @@ namespace Dormerio.Services
 				return;
 			}
 			var dispatcher = Owner.Dispatcher;
-			nonModal.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+			// The Owner and start location are set on the owner's thread, where the window is shown.
+			Action show = () =>
+			{
+				w.Owner = Owner;
+				w.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+				w.Show();
+			};
 
 			if (dispatcher.CheckAccess())
 			{
-				nonModal.Show();
+				show();
 			}
 			else
 			{
-				dispatcher.Invoke(() => { nonModal.Show(); });
+				dispatcher.Invoke(show);
 			}
 		}
 

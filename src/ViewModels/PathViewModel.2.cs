@@ -805,12 +805,12 @@ namespace Dormerio.ViewModels
 
             foreach (ReadTracesOfAnInstallation rtoai in prevInstallationsFromRegistry)
             {
-                string previousInstallPath = rtoai.GetPathProgramFiles();
-                // This is a prefix test. The chosen path conflicts when it equals a previous
-                // program folder or lies inside it. The length guard stops a shorter parent folder
-                // from matching. Example: "C:\A\B" against a previous "C:\A" conflicts, but "C:\A"
-                // against "C:\A\B" does not.
-                if (!string.IsNullOrEmpty(previousInstallPath) && trimmed.Length >= previousInstallPath.Length && SameStringCaselessCommonLength(trimmed, previousInstallPath))
+                string previousInstallPath = rtoai.GetPathProgramFiles()?.TrimEnd(Path.DirectorySeparatorChar);
+                // This is a prefix test on whole folder names. The chosen path conflicts when it
+                // equals a previous program folder or lies inside it. The length guard stops a
+                // shorter parent folder from matching. Example: "C:\A\B" against a previous "C:\A"
+                // conflicts, but "C:\A" against "C:\A\B" and "C:\AB" against "C:\A" do not.
+                if (!string.IsNullOrEmpty(previousInstallPath) && trimmed.Length >= previousInstallPath.Length && SameStringCaselessCommonLength(trimmed + Path.DirectorySeparatorChar, previousInstallPath + Path.DirectorySeparatorChar))
                 {
                     conflict1 = true;
                     // If several previous installations match, the last one checked gives the name

@@ -969,11 +969,11 @@ namespace Dormerio.ViewModels
             PreviousDormerioViewModel pavm = ServiceProvider.PreviousDormerioViewModel;
             foreach (ReadTracesOfAnInstallation track in pavm.GetTracesOfDetectedPrevious())
             {
-                string? previousInstallPath = track.GetPathProgramFiles();
+                string? previousInstallPath = track.GetPathProgramFiles()?.TrimEnd(Path.DirectorySeparatorChar);
                 // A folder equal to or beneath an earlier installation's program folder is
                 // refused. For example, C:\P\Old\Sub is refused against C:\P\Old, while the
-                // shorter C:\P is allowed.
-                if (!string.IsNullOrEmpty(previousInstallPath) && result.Length >= previousInstallPath.Length && SameStringCaselessCommonLength(result, previousInstallPath))
+                // shorter C:\P and the sibling C:\P\Older are allowed.
+                if (!string.IsNullOrEmpty(previousInstallPath) && result.Length >= previousInstallPath.Length && SameStringCaselessCommonLength(result + Path.DirectorySeparatorChar, previousInstallPath + Path.DirectorySeparatorChar))
                 {
                     useless = true;
                     displayName = track.DisplayName;

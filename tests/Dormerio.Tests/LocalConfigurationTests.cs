@@ -12,7 +12,7 @@ namespace Dormerio.Tests
     // The local configuration is a JSON LocalMachine that the user picks in FileSelectBox (run under Xvfb).
     public class LocalConfigurationTests
     {
-        private static FileInfo Choose(string folder, bool ok)
+        private static FileInfo Choose(string folder, string button)
         {
             ServiceProvider.Current.RegisterInstance(new EngineModel(DetectionAndPlanTests.NewApplication(new BurnEngine(new string[0]))));
             void Pick(object sender, System.EventArgs e)
@@ -21,7 +21,8 @@ namespace Dormerio.Tests
                 if (form == null) return;
                 Application.Idle -= Pick;
                 form.Controls.OfType<ListBox>().Single().SelectedIndex = 0;
-                form.Controls.OfType<Button>().Single(b => b.Text == (ok ? "OK" : "Cancel")).PerformClick();
+                if (button == null) form.Close();
+                else form.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
             }
             Application.Idle += Pick;
             return FileSelectBox.Run(folder);
@@ -34,14 +35,16 @@ namespace Dormerio.Tests
             File.WriteAllText(Path.Combine(folder, "machine.json"),
                 "{ \"SysTestResult\": 2, \"AllProductCode\": [ { \"Code\": \"{P}\", \"Name\": \"Dormerio\", \"LocalFeatures\": [ \"Walls\" ] } ] }");
 
-            var chosen = Choose(folder, ok: true);
+            var chosen = Choose(folder, "OK");
             var machine = JsonConvert.DeserializeObject<LocalMachine>(File.ReadAllText(chosen.FullName));
 
             Assert.Equal(2, machine.SysTestResult);
             var product = machine.MeasureProductCode("{P}");
             Assert.Equal(new[] { "Walls" }, product.LocalFeatures);
             Assert.Empty(product.AbsentFeatures);
-            Assert.Null(Choose(folder, ok: false));
+            Assert.Null(Choose(folder, "Cancel"));
+            Choose(folder, "OK");
+            Assert.Null(Choose(folder, null));
             Assert.Null(FileSelectBox.Run(Path.Combine(folder, "missing")));
             Directory.Delete(folder, true);
         }
