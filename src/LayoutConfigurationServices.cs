@@ -91,10 +91,11 @@ namespace Dormerio
                         // Also runs when the download fails or is cancelled; then an older
                         // layout-latest.json from an earlier run is not loaded.
                         client.DownloadFileCompleted += (o, e) => {
-                            LoggingService?.Log(LogLevel.Verbose, uriToDownload + (e.Error == null && !e.Cancelled ? " downloaded." : " not downloaded."), "#L#");
+                            var downloaded = e.Error == null && !e.Cancelled;
+                            LoggingService?.Log(LogLevel.Verbose, uriToDownload + (downloaded ? " downloaded." : " not downloaded."), "#L#");
                             try
                             {
-                                if (e.Error == null && !e.Cancelled && File.Exists(destinationPath))
+                                if (downloaded && File.Exists(destinationPath))
                                 {
                                     var jsonContent = File.ReadAllText(destinationPath);
                                     LayoutConfiguration = JsonConvert.DeserializeObject<LayoutConfiguration>(jsonContent);
