@@ -8,7 +8,7 @@ namespace Dormerio.Contracts
 
    public interface IPlanNative
    {
-      bool HashPlanRelatedBundle(PlanRelatedBundleEventArgs e);
+      bool HasPlanRelatedBundle(PlanRelatedBundleEventArgs e);
 
       bool HasPlanPackageBegin(PlanPackageBeginEventArgs e);
 

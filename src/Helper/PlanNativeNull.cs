@@ -9,7 +9,7 @@ namespace Dormerio.Helper
     /// </summary>
     public class PlanNativeNull : IPlanNative
     {
-        public bool HashPlanRelatedBundle(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.PlanRelatedBundleEventArgs e)
+        public bool HasPlanRelatedBundle(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.PlanRelatedBundleEventArgs e)
         {
             return false;
         }

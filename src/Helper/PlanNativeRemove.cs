@@ -21,7 +21,7 @@ namespace Dormerio.Helper
             package                 =  null;
         }
 
-        public bool HashPlanRelatedBundle(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.PlanRelatedBundleEventArgs e)
+        public bool HasPlanRelatedBundle(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.PlanRelatedBundleEventArgs e)
         {
             return false;
         }

@@ -49,9 +49,9 @@ namespace Dormerio.Models
     /// <summary>
     /// Marker strings exposed for callers; nothing in this class reads them.
     /// </summary>
-    public static string SkipMagic0 { get { return "_PRQ_"; } }
+    public static string PrerequisitePrefix { get { return "_PRQ_"; } }
 
-    public static string SkipMagic1 { get { return "NetFx"; } }
+    public static string NetFxPrefix { get { return "NetFx"; } }
 
     public static string SkipMagic2 { get { return "SDS2"; } }
 

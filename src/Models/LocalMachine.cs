@@ -150,7 +150,7 @@ namespace Dormerio.Models
             // session stay stale until Reset.
             if (target == null)
             {
-                (string productName, List<string> localFeaturesAMachine, List<string> absentFeaturesAMachine) = Services.BundleService.GetSeletecFeaturesFromUuid(productCode);
+                (string productName, List<string> localFeaturesAMachine, List<string> absentFeaturesAMachine) = Services.BundleService.GetSelectedFeaturesFromUuid(productCode);
                 var featuresOfProductCode = new FeaturesOfProductCode() { Code = productCode, Name = productName, LocalFeatures = localFeaturesAMachine, AbsentFeatures = absentFeaturesAMachine };
                 AllProductCode.Add(featuresOfProductCode);
                 return featuresOfProductCode;

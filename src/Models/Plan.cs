@@ -392,12 +392,12 @@ namespace Dormerio.Models
             res.ReadKeyValues(sectDict);
             if (pm.Prq.Count > 0)
             {
-                // The prerequisite countries go into a special region keyed by SkipMagic0, which
+                // The prerequisite countries go into a special region keyed by PrerequisitePrefix, which
                 // the exclusion and detection methods below skip.
                 var c = new Dictionary<string, string>() { { "Country", string.Join(" ", pm.Prq) } };
-                var g = new FeatureCountryOfRegion(DetectionModel.SkipMagic0);
+                var g = new FeatureCountryOfRegion(DetectionModel.PrerequisitePrefix);
                 g.ReadKeyValues(c);
-                res.Collection.Add(DetectionModel.SkipMagic0, g);
+                res.Collection.Add(DetectionModel.PrerequisitePrefix, g);
             }
 
             if (!string.IsNullOrEmpty(pm.BundlePreviousDormerio))
@@ -469,7 +469,7 @@ namespace Dormerio.Models
             var regions = this.Collection.Keys;
             foreach (var region in regions)
             {
-                if (region == DetectionModel.SkipMagic0 || region == DetectionModel.SkipMagic1)
+                if (region == DetectionModel.PrerequisitePrefix || region == DetectionModel.NetFxPrefix)
                 {
                     continue;
                 }
@@ -507,7 +507,7 @@ namespace Dormerio.Models
             var loggingService = ServiceProvider.Current.GetService<ILoggingService>(ErrorAction.Exception);
             foreach (var region in this.Collection.Keys)
             {
-                if (region == DetectionModel.SkipMagic0 || region == DetectionModel.SkipMagic1)
+                if (region == DetectionModel.PrerequisitePrefix || region == DetectionModel.NetFxPrefix)
                 {
                     continue;
                 }
@@ -533,7 +533,7 @@ namespace Dormerio.Models
             var sb = new StringBuilder();
             foreach (var region in this.Collection.Keys)
             {
-                if (region == DetectionModel.SkipMagic0 || region == DetectionModel.SkipMagic1)
+                if (region == DetectionModel.PrerequisitePrefix || region == DetectionModel.NetFxPrefix)
                 {
                     continue;
                 }
@@ -890,7 +890,7 @@ namespace Dormerio.Models
         {
             foreach (var current in this.Collection)
             {
-                if (current.Key != DetectionModel.SkipMagic0 && current.Key != DetectionModel.SkipMagic1 && this.IsRegionInTrait(current.Key, trait))
+                if (current.Key != DetectionModel.PrerequisitePrefix && current.Key != DetectionModel.NetFxPrefix && this.IsRegionInTrait(current.Key, trait))
                 {
                     // Every removing state clears AtAbsent; only Present keeps the region
                     // in absent handling. Any other state leaves the region unchanged.
@@ -1297,7 +1297,7 @@ namespace Dormerio.Models
             }
 
             // Etc, Lib, Pcc, Pea and Prg need AlwaysLocal; Std, Aow, Tex and Mod need StdLike. Any
-            // other name throws, including the SkipMagic0 region if present.
+            // other name throws, including the PrerequisitePrefix region if present.
             switch (ln)
             {
                 case "etc":

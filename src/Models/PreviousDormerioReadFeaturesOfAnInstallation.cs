@@ -28,7 +28,7 @@ namespace Dormerio.Models
 
         public Region Region => region;
         public string Country => country;
-        public List<string> Feautures => features;
+        public List<string> Features => features;
 
         private string DebuggerDisplay
         {
@@ -40,7 +40,7 @@ namespace Dormerio.Models
                     result += " Country:---";
                 else
                     result += " Country:" + country;
-                result += " Feature:" + Feautures.Count.ToString();
+                result += " Feature:" + Features.Count.ToString();
                 return result;
             }
         }
@@ -90,19 +90,19 @@ namespace Dormerio.Models
                 {
                     // A texture region with more than one feature turns on the TextureFiles
                     // option.
-                    if (item.Feautures.Count > 1)
+                    if (item.Features.Count > 1)
                         customFlags.Add($"Feature.{UserOption.TextureFiles.ToString()}");
                 }
                 if (item.Region == Region.Pcc)
                 {
                     // Help files count only if some feature other than "hlp.000" starts with
                     // "hlp". For example, "hlp.001" qualifies and "hlp.000" alone does not.
-                    if (item.Feautures.Count(f => f.ToLower() != "hlp.000" && f.StartsWith(value: "hlp", StringComparison.InvariantCultureIgnoreCase)) > 0)
+                    if (item.Features.Count(f => f.ToLower() != "hlp.000" && f.StartsWith(value: "hlp", StringComparison.InvariantCultureIgnoreCase)) > 0)
                         customFlags.Add($"Feature.{UserOption.HelpFiles.ToString()}");
                 }
                 if (item.Region == Region.Mod)
                 {
-                    foreach (var mod in item.Feautures)
+                    foreach (var mod in item.Features)
                     {
                         // For "Mod.X", X is kept only when it names a Vendor option, giving
                         // "Vendor.X". The prefix check is case-sensitive.

@@ -113,7 +113,7 @@ namespace Dormerio.Services
         /// <see href="https://learn.microsoft.com/en-us/windows/win32/api/msi/nf-msi-msigetfeaturestateexw"/>
         /// <param name="productCode">Specifies the product code of the product to query. </param>
         /// <returns>ProductName, List<Installedfeature>, List<Absentfeature></returns>
-        public static Tuple<string, List<string>, List<string>> GetSeletecFeaturesFromUuid(string productCode)
+        public static Tuple<string, List<string>, List<string>> GetSelectedFeaturesFromUuid(string productCode)
         {
             // Prevent Unable to locate assembly 'Microsoft.Deployment.WindowsInstaller' when accessing from UninstallViewModel.
 

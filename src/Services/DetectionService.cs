@@ -76,7 +76,7 @@ namespace Dormerio.Services
         {
             // Handlers are attached before Detect starts, so the first events the engine raises
             // are not missed.
-            this.SubscribEvents();
+            this.SubscribeEvents();
 
             this.continueWith = continueWith;
 
@@ -84,7 +84,7 @@ namespace Dormerio.Services
         }
 
 
-        private void SubscribEvents()
+        private void SubscribeEvents()
         {
             // Removing first means handlers are attached once, even when RunDetection runs more
             // than once. Removing a handler that was never attached does nothing.
@@ -239,7 +239,7 @@ namespace Dormerio.Services
             // Ids with either skip prefix go to Prereq and all others to Data. The feature and
             // complete handlers use the same split and index the entry created here, so this event
             // must come first for each id.
-            if (!e.PackageId.StartsWith(DetectionModel.SkipMagic0) && !e.PackageId.StartsWith(DetectionModel.SkipMagic1))
+            if (!e.PackageId.StartsWith(DetectionModel.PrerequisitePrefix) && !e.PackageId.StartsWith(DetectionModel.NetFxPrefix))
             {
                 ServiceProvider.DetectionModel.Data.Add(e.PackageId, new PackageData());
             }
@@ -281,7 +281,7 @@ namespace Dormerio.Services
 
         private void DetectMsiFeature(object sender, DetectMsiFeatureEventArgs e)
         {
-            if (!e.PackageId.StartsWith(DetectionModel.SkipMagic0) && !e.PackageId.StartsWith(DetectionModel.SkipMagic1))
+            if (!e.PackageId.StartsWith(DetectionModel.PrerequisitePrefix) && !e.PackageId.StartsWith(DetectionModel.NetFxPrefix))
             {
                 // With a recorded package set, the engine's e.State is ignored. A feature is Local
                 // if the record lists it for this package, otherwise Absent. A package missing
@@ -309,7 +309,7 @@ namespace Dormerio.Services
         {
             LocalMachine lm = ServiceProvider.LocalMachine;
 
-            if (!e.PackageId.StartsWith(DetectionModel.SkipMagic0) && !e.PackageId.StartsWith(DetectionModel.SkipMagic1))
+            if (!e.PackageId.StartsWith(DetectionModel.PrerequisitePrefix) && !e.PackageId.StartsWith(DetectionModel.NetFxPrefix))
             {
                 // Recorded data reduces the state to two values. Present applies if the package
                 // name is in the record, and every other case is Absent.

@@ -302,7 +302,7 @@ namespace Dormerio.ViewModels
         /// <summary>The earlier bundles that the plan removes are planned absent.</summary>
         private void PlanRelatedBundle(object sender, PlanRelatedBundleEventArgs e)
         {
-            this.planNative?.HashPlanRelatedBundle(e);
+            this.planNative?.HasPlanRelatedBundle(e);
             if (this.absentBundles != null && this.absentBundles.Contains(e.BundleId))
             {
                 e.State = RequestState.Absent;

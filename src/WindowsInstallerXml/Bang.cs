@@ -234,7 +234,7 @@ namespace Dormerio.WindowsInstallerXml
          ServiceProvider.Current.Close();
          // If the dispatcher is already shutting down, some earlier path has started the exit, so
          // the GC and shutdown steps are skipped.
-         if ( this.Dispatcher?.HasShutdownStarted ?? false)
+         if (this.Dispatcher?.HasShutdownStarted ?? false)
          {
             return;
          }
@@ -247,10 +247,10 @@ namespace Dormerio.WindowsInstallerXml
          // marshalled to the dispatcher's own thread.
          if (this.Dispatcher?.CheckAccess() ?? true)
          {
-               this.Dispatcher?.InvokeShutdown();
-            }
-            else
-            {
+            this.Dispatcher?.InvokeShutdown();
+         }
+         else
+         {
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
                this.Dispatcher.InvokeShutdown();

@@ -64,7 +64,7 @@ namespace Dormerio.Tests
             model.Prq.Add("NetFx");
             var withPrerequisites = Plan.ReadPlanModel(model);
             withPrerequisites.ApplyRequestToRegion(RegionTraits.AlwaysLocal, RequestState.Absent);
-            Assert.Equal(RequestState.None, withPrerequisites.Collection[DetectionModel.SkipMagic0].AtPresent);
+            Assert.Equal(RequestState.None, withPrerequisites.Collection[DetectionModel.PrerequisitePrefix].AtPresent);
             model.Merge(new PlanModel { IanPreparingBeta = 1 });
             Assert.Equal(1, model.IanPreparingBeta);
         }
