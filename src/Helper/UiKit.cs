@@ -19,14 +19,14 @@ namespace Dormerio.Helper
 
         public static System.Windows.Documents.Inline NewCallToExplorerForFilename(string filePath, bool showExplore)
         {
-            FileInfo   filf = new FileInfo(filePath);
-            Run        run  = showExplore ? new Run(Properties.Resources.Txt_ShowExplorer + " " + filf.Name) : (new Run(filf.Name));
+            FileInfo   fileInfo = new FileInfo(filePath);
+            Run        run  = showExplore ? new Run(Properties.Resources.Txt_ShowExplorer + " " + fileInfo.Name) : (new Run(fileInfo.Name));
             Hyperlink  link = new Hyperlink(run) { ToolTip = filePath };
             // If revealing the file with selection fails, the click falls back to opening it
             // through ExplorerFile.
             link.Click += (p1, p2) =>
                           {
-                              if (!ZipAndExplorer.ShowFileInExplorer(filf)) {
+                              if (!ZipAndExplorer.ShowFileInExplorer(fileInfo)) {
                                   ZipAndExplorer.ExplorerFile(filePath);
                               }
                           };
@@ -35,7 +35,7 @@ namespace Dormerio.Helper
 
         public static List<System.Windows.Documents.Inline> NewAdminRunOfFilename(string filePath, EventHandler exitCallback = null)
         {
-            FileInfo   filf = new FileInfo(filePath);
+            FileInfo   fileInfo = new FileInfo(filePath);
             // Three spaces separate the link from the text before it.
             Run        run0 =  new Run("   ");
             Run        run1  = new Run(Properties.Resources.Txt_RunRepairScript);

@@ -90,7 +90,7 @@ namespace Dormerio.Models
     public LaunchAction PlannedAction
     {
       get => this.plannedAction;
-      // Every change is logged; the logging service must be registered, or the getter throws.
+      // Every change is logged; the logging service must be registered, or the setter throws.
       set
       {
         var loggingService = ServiceProvider.Current.GetService<ILoggingService>(ErrorAction.Exception);
