@@ -249,7 +249,7 @@ namespace Dormerio.Models
                 localizationInformation.SvCountry = (inspcountry != "#") ? inspcountry : string.Empty;
 
                 this.LocalizationInformations = localizationInformation;
-             return localizationInformation;
+                return localizationInformation;
             }
             return this.LocalizationInformations;
         }
