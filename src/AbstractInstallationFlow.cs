@@ -1,9 +1,9 @@
 /*
  * Provides the shared navigation for installer flows. Subclasses fill a prefix of pages (Steps)
  * and a step list and breadcrumb list per FlowDescription. This class builds the active list by
- * appending the chosen description's steps to that prefix. Initalize or NavigateToDescription sets
+ * appending the chosen description's steps to that prefix. Initialize or NavigateToDescription sets
  * CurrentSteps and CurrentBreadCrumbs, and every later move by description, by installation state
- * or by index works on that list. Initalize therefore has to run before NavigateToInstallState or
+ * or by index works on that list. Initialize therefore has to run before NavigateToInstallState or
  * GetStepFromIndex. The breadcrumb queries map the current step's position in CurrentSteps onto
  * each crumb's inclusive phase range.
  */
@@ -31,7 +31,7 @@ namespace Dormerio
 		} = new();
 
 		/// <summary>
-		/// Stays None unless a subclass sets it. With no steps registered for None, Initalize shows
+		/// Stays None unless a subclass sets it. With no steps registered for None, Initialize shows
 		/// only the Steps prefix.
 		/// </summary>
 		protected FlowDescription DefaultDescription { get; set; } = FlowDescription.None;
@@ -69,10 +69,10 @@ namespace Dormerio
 		private List<FlowStep> CurrentSteps { get; set; }
 
 		/// <inheritdoc/>
-		public FlowStep Initalize()
+		public FlowStep Initialize()
 		{
 			this.CurrentDescription = this.DefaultDescription;
-			this.InitalizeBreadCrumbs(this.DefaultDescription);
+			this.InitializeBreadCrumbs(this.DefaultDescription);
 			// Union keeps the Steps prefix first and drops any step that is equal to one already
 			// listed. For Modify this gives 1 + 3 = 4 pages, and because no current step is
 			// passed, the first page is returned.
@@ -95,7 +95,7 @@ namespace Dormerio
 			if (description != null)
 			{
 				this.CurrentDescription = description.Value;
-				this.InitalizeBreadCrumbs(description.Value);
+				this.InitializeBreadCrumbs(description.Value);
 				if (this.DescriptionToSteps.ContainsKey(description.Value))
 				{
 					// If the current step also appears in the new list (for example the shared
@@ -174,18 +174,18 @@ namespace Dormerio
 		}
 
 		/// <inheritdoc/>
-		public bool CanNavigateToBreadCrump(FlowStep currentStep, BreadCrumbModel breadCrumb)
+		public bool CanNavigateToBreadCrumb(FlowStep currentStep, BreadCrumbModel breadCrumb)
 		{
 			if (this.CurrentIndex(currentStep) != null && breadCrumb != null)
 			{
-				if (this.CurentBreadCrumb(currentStep) == null)
+				if (this.CurrentBreadCrumb(currentStep) == null)
 				{
 					// Breaks into an attached debugger when no breadcrumb range contains the
 					// current position; execution then continues with the next check.
 					Debugger.Break();
 				}
 
-				if (this.CurentBreadCrumb(currentStep)?.DisableOtherBreadCrumbs == true)
+				if (this.CurrentBreadCrumb(currentStep)?.DisableOtherBreadCrumbs == true)
 				{
 					// Deny navigiation of workflow is configured to do so.
 					return false;
@@ -248,16 +248,16 @@ namespace Dormerio
 			return currentIndex;
 		}
 
-		private BreadCrumbModel CurentBreadCrumb(FlowStep currentStep)
+		private BreadCrumbModel CurrentBreadCrumb(FlowStep currentStep)
 		{
 			// If crumb ranges overlap, the first matching crumb in list order is used.
 			return this.CurrentBreadCrumbs?.FirstOrDefault(b => this.IsCurrentBreadCrumb(currentStep, b));
 		}
 
-		private void InitalizeBreadCrumbs(FlowDescription description)
+		private void InitializeBreadCrumbs(FlowDescription description)
 		{
 			// An unregistered description gets an empty list, so no crumb is current and
-			// CurentBreadCrumb returns null.
+			// CurrentBreadCrumb returns null.
 			this.CurrentBreadCrumbs = this.DescriptionToBreadCrumbs.ContainsKey(description) ? this.DescriptionToBreadCrumbs[description] : new List<BreadCrumbModel>();
 		}
 

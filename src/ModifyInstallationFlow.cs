@@ -5,7 +5,7 @@
  * FlowDescription, an options page, an applying page and a result page, plus three breadcrumbs.
  * The base class appends the chosen description's pages after the shared page, so positions run 0
  * = ModifyView, 1 = OptionsView, 2 = ApplyingView and 3 = the result page. The description passed
- * in becomes the default that Initalize starts with.
+ * in becomes the default that Initialize starts with.
  */
 namespace Dormerio
 {
@@ -121,7 +121,7 @@ namespace Dormerio
 				new BreadCrumbModel(Resources.BreadCrumb_Repairing, true, 2, 3),
 			};
 			this.DescriptionToBreadCrumbs.Add(FlowDescription.Resume, breadCrumbs);
-			// Initalize reads this value. A description with no registered steps would leave only
+			// Initialize reads this value. A description with no registered steps would leave only
 			// the ModifyView page in the active list.
 			this.DefaultDescription = defaultDescription;
 		}

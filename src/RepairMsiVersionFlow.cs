@@ -5,7 +5,7 @@
  * Installation crumb spanning positions 1 to 2. Repair plans removal of the superseded packages
  * together with a modify, while Uninstall runs the uninstall command; both then pass the chosen
  * description to the root view model's StepFlow. DefaultDescription is never set, so it stays None
- * and Initalize shows only the first page.
+ * and Initialize shows only the first page.
  */
 namespace Dormerio
 {

@@ -2,7 +2,7 @@
  * Describes the flow for collecting settings before installation. It starts with a shared
  * UpgradeView page whose continue command comes from CommandViewModel, and under SettingsSetup
  * adds an EulaView and an OptionsView whose continue command stores the settings.
- * DefaultDescription is not set, so Initalize shows only UpgradeView until SettingsSetup is
+ * DefaultDescription is not set, so Initialize shows only UpgradeView until SettingsSetup is
  * navigated to.
  */
 namespace Dormerio

@@ -14,13 +14,13 @@ namespace Dormerio.Contracts
 
       FlowDescription CurrentDescription { get; }
 
-      FlowStep Initalize();
+      FlowStep Initialize();
 
       FlowStep NavigateToDescription(FlowStep currentStep, FlowDescription? description);
 
       FlowStep GetStepFromIndex(int flowIndex);
 
-      bool CanNavigateToBreadCrump(FlowStep currentStep, BreadCrumbModel breadCrumb);
+      bool CanNavigateToBreadCrumb(FlowStep currentStep, BreadCrumbModel breadCrumb);
 
       bool IsCurrentBreadCrumb(FlowStep currentStep, BreadCrumbModel breadCrumb);
 

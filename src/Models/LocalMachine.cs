@@ -127,8 +127,8 @@ namespace Dormerio.Models
             // duplicates.
             if (target == null)
             {
-                (string _, List<string> dependetProducts) = Services.BundleService.GetDependenciesWhereHasBundle(provider);
-                var dependenciesOfProvider = new DependenciesOfProvider() { Provider = provider, Dependencies = dependetProducts };
+                (string _, List<string> dependentProducts) = Services.BundleService.GetDependenciesWhereHasBundle(provider);
+                var dependenciesOfProvider = new DependenciesOfProvider() { Provider = provider, Dependencies = dependentProducts };
                 AllProvider.Add(dependenciesOfProvider);
                 return dependenciesOfProvider;
             }

@@ -1424,12 +1424,12 @@ namespace Dormerio.Models
                         // root come back unchanged.
                         if (rootSegment.Length > 1 && rootSegment[1] == Path.VolumeSeparatorChar)
                         {
-                            var substingMap = Subst.GetDriveMapping(rootSegment[0]);
-                            if (substingMap != string.Empty)
+                            var driveMapping = Subst.GetDriveMapping(rootSegment[0]);
+                            if (driveMapping != string.Empty)
                             {
                                 // Replaces the drive letter and colon with the mapped target, e.g.
                                 // "S:\x" mapped to "C:\data" gives "C:\data\x".
-                                return substingMap + input.Substring(2);
+                                return driveMapping + input.Substring(2);
                             }
                         }
                     }

@@ -23,7 +23,7 @@ namespace Dormerio.ViewModels
   {
     private string defaultLanguage;
     private string defaultCountry;
-    private string registyDefaultDormerioLanguage;
+    private string registryDefaultDormerioLanguage;
     public const string SettingsLanguagePrefix = "Language.";
     public const string SettingsCountryPrefix = "Country.";
     private readonly Dictionary<string, string[]> mapCountry2Options;
@@ -49,16 +49,16 @@ namespace Dormerio.ViewModels
       string iso2 = RegionAndLanguageHelper.GetMachineCurrentLocation(Enums.SysGeoType.GeoIso2);
       // The ISO code is turned into a three-letter code, with "eng" when unknown, and upper-cased
       // to match the tags created in Initialize.
-      string defaultCountyDormerio = this.ConvertIso3166_1A2ToDormerioCountry(iso2, "eng").ToUpperInvariant();
-      CultureInfo currentCuture = CultureInfo.CurrentCulture;
-      string defaultLanguageDormerio = this.ConvertIso639_1ToDormerioLanuage(currentCuture.TwoLetterISOLanguageName, "eng").ToUpperInvariant();
+      string defaultCountryDormerio = this.ConvertIso3166_1A2ToDormerioCountry(iso2, "eng").ToUpperInvariant();
+      CultureInfo currentCulture = CultureInfo.CurrentCulture;
+      string defaultLanguageDormerio = this.ConvertIso639_1ToDormerioLanguage(currentCulture.TwoLetterISOLanguageName, "eng").ToUpperInvariant();
 
       this.NonDefaultCountries = new HashSet<string>();
 
       // Initialize runs before mapCountry2Options is assigned, so nothing reached from Initialize
       // may read that map. The DefaultCountry setter does not touch it; only the
       // DefaultCountryObject setter does.
-      this.Initialize(defaultCountyDormerio, defaultLanguageDormerio);
+      this.Initialize(defaultCountryDormerio, defaultLanguageDormerio);
 
       this.mapCountry2Options = new Dictionary<string, string[]>();
     }
@@ -302,7 +302,7 @@ namespace Dormerio.ViewModels
       }
     }
 
-    public string RegistryDefaultLanguage => this.registyDefaultDormerioLanguage;
+    public string RegistryDefaultLanguage => this.registryDefaultDormerioLanguage;
 
     public List<StringViewModel> Languages => StringViewModel.GetAllOfSpecificUsageType(UsageType.Language).OrderBy(l => l.Content).ToList();
 
@@ -401,10 +401,10 @@ namespace Dormerio.ViewModels
       EngineModel mo4 = ServiceProvider.Current.GetService<EngineModel>(ErrorAction.Exception);
       // When Settings hold no language, the current default language, possibly detected from the
       // machine culture, stands in as the registry default.
-      this.registyDefaultDormerioLanguage = DormerioServices.ReadLanguageFromSettings(u?.Configuration);
-      if (string.IsNullOrEmpty(this.registyDefaultDormerioLanguage))
+      this.registryDefaultDormerioLanguage = DormerioServices.ReadLanguageFromSettings(u?.Configuration);
+      if (string.IsNullOrEmpty(this.registryDefaultDormerioLanguage))
       {
-        this.registyDefaultDormerioLanguage = this.DefaultLanguage;
+        this.registryDefaultDormerioLanguage = this.DefaultLanguage;
       }
     }
 
@@ -580,7 +580,7 @@ namespace Dormerio.ViewModels
     }
 
     /// <summary>
-    /// Previous Dormerio may overwrite intiial selections of Langauges and Countries
+    /// Previous Dormerio may overwrite initial selections of languages and countries
     /// </summary>
     public void ReadPrevious()
     {
@@ -824,7 +824,7 @@ namespace Dormerio.ViewModels
       return string.Empty;
     }
 
-    private string ConvertIso639_1ToDormerioLanuage(string iso, string fallback)
+    private string ConvertIso639_1ToDormerioLanguage(string iso, string fallback)
     {
       for (uint iso_i = 0; iso_i < GlobalIncludes__ObvoNia_UtilityLanguage.Languages.Format_2Letter.Length; iso_i++)
       {

@@ -148,7 +148,7 @@ namespace Dormerio.ViewModels
             this.Flow = this.RepairSuperseded
                 ? new RepairMsiVersionFlow()
                 : FlowFactory.CalcInstallationFlow(this.DetectState, this.InstallState, engineModel.Command.Action, ServiceProvider.PreviousDormerioViewModel.HasContent, this.SettingsSetup);
-            this.CurrentStep = this.Flow.Initalize();
+            this.CurrentStep = this.Flow.Initialize();
             this.GenerateBreadCrumbs(this.Flow.CurrentDescription);
             this.UpdateBreadCrumbCurrentState();
             this.CalcInstallationOptionGroupEntries(this.GetSimplificationOfFlowForNewModifyRepair(), this.InstalledOptions);
@@ -169,7 +169,7 @@ namespace Dormerio.ViewModels
             List<BreadCrumbModel> models = this.Flow?.CurrentBreadCrumbs ?? new List<BreadCrumbModel>();
             for (int i = 0; i < models.Count; i++)
             {
-                this.BreadCrumbs.Add(BreadCrumbEntry.Import(models[i], i == models.Count - 1, this.NavigateToBreadCrumb, m => this.Flow.CanNavigateToBreadCrump(this.CurrentStep, m)));
+                this.BreadCrumbs.Add(BreadCrumbEntry.Import(models[i], i == models.Count - 1, this.NavigateToBreadCrumb, m => this.Flow.CanNavigateToBreadCrumb(this.CurrentStep, m)));
             }
 
             this.OnPropertyChanged(nameof(this.CurrentSubFlow));

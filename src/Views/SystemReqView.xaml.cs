@@ -10,7 +10,7 @@ namespace Dormerio.Views
   using Dormerio.Enums;
 
   /// <summary>
-  /// Interaction logic for SystemReq.xaml
+  /// Interaction logic for SystemReqView.xaml
   /// </summary>
   public partial class SystemReqView : WizardPage
   {

@@ -24,10 +24,10 @@ namespace Dormerio.Tests
         {
             var (home, options) = (new FlowStep(typeof(object), null), new FlowStep(typeof(object), null));
             var flow = new Flow(home, options);
-            Assert.Same(home, flow.Initalize());
+            Assert.Same(home, flow.Initialize());
             var crumb = Assert.Single(flow.CurrentBreadCrumbs);
-            Assert.False(flow.CanNavigateToBreadCrump(home, crumb));
-            Assert.True(flow.CanNavigateToBreadCrump(options, crumb));
+            Assert.False(flow.CanNavigateToBreadCrumb(home, crumb));
+            Assert.True(flow.CanNavigateToBreadCrumb(options, crumb));
         }
     }
 }

@@ -390,7 +390,7 @@ namespace Dormerio.ViewModels
     /// "Lng" at positions 4 to 6 and is the text from position 8 on: "abc.Lng.xyz" gives "xyz".
     /// Duplicates are removed before the codes are converted.
     /// </summary>
-    static Tuple<UsageType, int>[] GetDetectionSimplificaitonCountryAndLanguage(IEnumerable<Models.Package> dm)
+    static Tuple<UsageType, int>[] GetDetectionSimplificationCountryAndLanguage(IEnumerable<Models.Package> dm)
     {
       var detection = new List<Tuple<UsageType, int>>();
       var etc = dm.Where(p => p.Name.StartsWith("etc"));
@@ -408,7 +408,7 @@ namespace Dormerio.ViewModels
       return detection.ToArray();
     }
     // for Feature Vendor and Feature Formwork
-    static Tuple<UsageType, int>[] GetDetectionSimplificaitonMod(IEnumerable<Models.Package> dm)
+    static Tuple<UsageType, int>[] GetDetectionSimplificationMod(IEnumerable<Models.Package> dm)
     {
       var detection = new List<Tuple<UsageType, int>>();
       var supportedPackage = Models.PlanPbc.GetSupportedPackage();
@@ -456,13 +456,13 @@ namespace Dormerio.ViewModels
     /// </summary>
     public static void GetDetectionSimplification(IEnumerable<Models.Package> dm, PlanSetActivator handler)
     {
-      var cl = GetDetectionSimplificaitonCountryAndLanguage(dm);
+      var cl = GetDetectionSimplificationCountryAndLanguage(dm);
       foreach (var res in cl)
       {
         handler(res.Item1, res.Item2);
       }
 
-      var gf = GetDetectionSimplificaitonMod(dm);
+      var gf = GetDetectionSimplificationMod(dm);
       foreach (var res in gf)
       {
         handler(res.Item1, res.Item2);
