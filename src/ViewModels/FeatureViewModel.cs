@@ -69,7 +69,7 @@ namespace Dormerio.ViewModels
     public static UserOption[] GetItemsFromHeading(UserOption cat)
     {
       int value = (int)cat;
-      int maskAsInt = 1023;
+      int maskAsInt = (int)UserOption.mask;
       int invMaskAsInt = ~maskAsInt;
       if ((value & maskAsInt) == 0)
       {
