@@ -179,9 +179,9 @@ namespace Dormerio.ViewModels
       }
 
       // add other features
-      var ser = ServiceProvider.LocalMachine;
+      var localMachine = ServiceProvider.LocalMachine;
       // ARM64 machines always get the extra ARM fragment, whatever features are selected.
-      if (ser.ProcessorArchitectureAsLowerCase().StartsWith("arm64"))
+      if (localMachine.ProcessorArchitectureAsLowerCase().StartsWith("arm64"))
       {
         planModel.Merge(planSet[FeatureArm]);
       }
