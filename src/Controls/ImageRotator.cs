@@ -60,8 +60,8 @@ namespace Dormerio.Controls
 
 		private static void HandleItemsSourceChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs args)
 		{
-			ImageRotator htmlEditor = dependencyObject as ImageRotator;
-			htmlEditor?.OnItemsSourceChanged();
+			ImageRotator imageRotator = dependencyObject as ImageRotator;
+			imageRotator?.OnItemsSourceChanged();
 		}
 
 		public double AnimationProgress
@@ -77,8 +77,8 @@ namespace Dormerio.Controls
 
 		private static void HandleAnimationProgressChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs args)
 		{
-			ImageRotator htmlEditor = dependencyObject as ImageRotator;
-			htmlEditor?.OnAnimationProgressChanged();
+			ImageRotator imageRotator = dependencyObject as ImageRotator;
+			imageRotator?.OnAnimationProgressChanged();
 		}
 
 

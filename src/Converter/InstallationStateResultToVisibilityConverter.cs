@@ -6,7 +6,7 @@ using System.Windows.Data;
 
 namespace Dormerio.Converter
 {
-    [ValueConversion(typeof(Microsoft.Deployment.WindowsInstaller.InstallState), typeof(Visibility))]
+    [ValueConversion(typeof(InstallationState), typeof(Visibility))]
     public class InstallationStateResultToVisibilityConverter : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)

@@ -31,9 +31,9 @@ namespace Dormerio.Converter
       {
         case InstallationState.Applying:
           // For example, 45 becomes 0.45.
-          return (Double)((Double)progress / 100.0);
+          return progress / 100.0;
         default:
-          return (Double)1;
+          return 1.0;
       }
     }
 

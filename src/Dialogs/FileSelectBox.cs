@@ -22,10 +22,10 @@ namespace Dormerio.Dialogs
 				} listbox.Size = new System.Drawing.Size(200, 100); listbox.Location = new System.Drawing.Point(10, 30);
 				Controls.Add(listbox);
 				// Clicking OK with no row selected stores null, which Run treats like Cancel.
-				System.Windows.Forms.Button c1 = new System.Windows.Forms.Button(); c1.Text = "OK"; c1.Location = new System.Drawing.Point(10, 140); c1.Click += delegate { selection = listbox.SelectedItem as FileInfo; Close(); };
-				Controls.Add(c1);
-				System.Windows.Forms.Button c0 = new System.Windows.Forms.Button(); c0.Text = "Cancel"; c0.Location = new System.Drawing.Point(100, 140); c0.Click += delegate { selection = null; Close(); };
-				Controls.Add(c0);
+				System.Windows.Forms.Button okButton = new System.Windows.Forms.Button(); okButton.Text = "OK"; okButton.Location = new System.Drawing.Point(10, 140); okButton.Click += delegate { selection = listbox.SelectedItem as FileInfo; Close(); };
+				Controls.Add(okButton);
+				System.Windows.Forms.Button cancelButton = new System.Windows.Forms.Button(); cancelButton.Text = "Cancel"; cancelButton.Location = new System.Drawing.Point(100, 140); cancelButton.Click += delegate { selection = null; Close(); };
+				Controls.Add(cancelButton);
 			}
 		}
 
