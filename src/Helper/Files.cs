@@ -99,10 +99,7 @@ namespace Dormerio.Helper
             if (pattern == null) {
                 throw new ArgumentNullException("pattern");
             }
-            string ret = Path.GetTempPath();
-            string p2  = Path.Combine(ret, pattern);
-            string p3  = NextAvailableFilename(p2);
-            return p3;
+            return NextAvailableFilename(Path.Combine(Path.GetTempPath(), pattern));
         }
 
         /// <summary>

@@ -590,8 +590,7 @@ namespace Dormerio.Models
                 }
             }
 
-            var ret = dataRef;
-            return ret;
+            return dataRef;
         }
         #endregion
     }
